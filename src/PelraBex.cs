@@ -46,6 +46,11 @@ namespace Resto.Front.Api.PelraBex
         static YandexPaymentProcessor paymentSystem1;
         YandexSocket _socket;
         public static TimeSpan offset;
+        public static FrontApi api = new FrontApi();
+        public static FeatureSwitch reservationSettings = new FeatureSwitch();
+        public static FeatureSwitch orderLoader = new FeatureSwitch();
+        public static DishTags dishTags;
+        public static string OrderSource = "YandexEda";
         readonly string _organization_id;
         readonly string _terminal_id;
 

@@ -10,13 +10,11 @@ using System.Net.WebSockets.Managed;
 using System.Net.WebSockets;
 using System.Net.Http;
 using Resto.Front.Api.PelraBex.Properties;
-using Resto.Front.Api.V9Preview4;
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Editors;
 using Resto.Front.Api.Editors.Stubs;
-using Resto.Front.Api.Data.Background;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Organization.Sections;
 using Resto.Front.Api.Data.Brd;
@@ -424,14 +422,14 @@ namespace Resto.Front.Api.PelraBex
         /// pos_inn entries have the form "name|number". The name is matched against the
         /// point-of-sale name, trimmed and ignoring case, and the first match wins.
         /// </summary>
-        private static string GetInn(Guid id, string name)
+        private static string GetInn(Guid id, string atPointOfSaleName)
         {
-            if (string.IsNullOrEmpty(name))
+            if (string.IsNullOrEmpty(atPointOfSaleName))
                 return null;
 
             foreach (string pair in Settings.Default.pos_inn)
             {
-                if (string.Equals(pair.Split('|')[0].Trim(), name, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(pair.Split('|')[0].Trim(), atPointOfSaleName, StringComparison.OrdinalIgnoreCase))
                 {
                     // Add cannot collide here, because the one-argument overload is always tried
                     // first and returns any cached id. This only holds while every caller follows

@@ -177,7 +177,7 @@ namespace Resto.Front.Api.PelraBex
                     ordersApi.OpenedOrders
                     .Where(o => !(o is IDeliveryOrder))
                     .Where(o => o.Status == OrderStatus.New || o.Status == OrderStatus.Bill)
-                    .Select(a => ConvertToYandexOrder(a))
+                    .Select(a => ConvertToYandexOrder(a, ItemId: null))
                     .ToArray()
                 );
 
@@ -210,7 +210,7 @@ namespace Resto.Front.Api.PelraBex
         /// Builds the outgoing order. ItemId, when given, narrows orderList and the nested orders
         /// to that single item; the other fields still describe the whole order.
         /// </summary>
-        public static Order ConvertToYandexOrder(IOrder order, Guid? ItemId = null)
+        public static Order ConvertToYandexOrder(IOrder order, Guid? ItemId)
         {
             Order o = new Order();
 

@@ -7,7 +7,6 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization.Sections;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.PelraBex.CustomExtensions;
 using System;
 using System.CodeDom;
@@ -930,19 +929,6 @@ namespace Resto.Front.Api.PelraBex
             {
                 // This catches failures that happen before the inner try, such as deserialization,
                 // so an exception never leaves this handler.
-                PluginContext.Log.Error(ex.ToString());
-            }
-        }
-        public void Dispose()
-        {
-            try
-            {
-                // Cancelling the shared source stops pending sends that use its token. An error
-                // here is only logged.
-                source.Cancel();
-            }
-            catch (Exception ex)
-            {
                 PluginContext.Log.Error(ex.ToString());
             }
         }

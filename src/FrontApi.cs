@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using Resto.Front.Api.Data.Payments;
+
+namespace Resto.Front.Api.PelraBex
+{
+    /// <summary>The host's data as the YandexSocket.4.cs senders read it (PelraBex.api).</summary>
+    public class FrontApi
+    {
+        public PaymentsApi Payments { get; } = new PaymentsApi();
+        public Orders Orders { get; } = new Orders();
+        public OrganizationApi Organization { get; } = new OrganizationApi();
+    }
+
+    public class PaymentsApi
+    {
+        public PaymentTypesApi PaymentTypes { get; } = new PaymentTypesApi();
+    }
+
+    public class PaymentTypesApi
+    {
+        public bool CanBeUsedForAYandexOrder(IPaymentType type) => throw new NotImplementedException();
+    }
+
+    public class OrganizationApi
+    {
+        public NomenclatureApi Nomenclature { get; } = new NomenclatureApi();
+    }
+
+    public class NomenclatureApi
+    {
+        public IEnumerable<NomenclatureProduct> Products => throw new NotImplementedException();
+    }
+
+    public class NomenclatureProduct
+    {
+        public Guid Id { get; set; }
+        public ProductTagGroup[] TagGroups { get; set; }
+        public ProductTag[] Tags { get; set; }
+    }
+
+    public class ProductTagGroup
+    {
+        public Guid Id { get; set; }
+        public int SortIndex { get; set; }
+    }
+
+    public class ProductTag
+    {
+        public Guid TagGroupId { get; set; }
+        public Guid TagId { get; set; }
+    }
+
+    /// <summary>An on/off switch of the senders, read from the settings.</summary>
+    public class FeatureSwitch
+    {
+        public bool IsOn => throw new NotImplementedException();
+    }
+}
