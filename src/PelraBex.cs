@@ -19,6 +19,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Security;
+using System.Reactive.Disposables;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -98,6 +99,15 @@ namespace Resto.Front.Api.PelraBex
                 // policy errors; the handler is never removed.
                 ServicePointManager.ServerCertificateValidationCallback += (a, b, c, d) => d == SslPolicyErrors.None;
 
+                subscriptions.Push(RegisterSettingsOperations());
+
+                // A terminal other than its group's main one takes the main terminal's settings
+                // until it has a setup of its own.
+                if (!Settings.Default.setting_completed && PluginContext.Operations.GetHostTerminalsGroup().MainTerminal?.Id != PluginContext.Operations.GetHostTerminal().Id)
+                {
+                    GetSettingsFromMainTerminal();
+                }
+
                 // The plugin reconnects at startup only once a configuration has been completed;
                 // otherwise the connection waits for the setup button.
                 if (Settings.Default.setting_completed)
@@ -166,6 +176,23 @@ namespace Resto.Front.Api.PelraBex
         /// Asks the group's main terminal for its settings through an external call and stores them
         /// here. An exception is logged and swallowed, leaving the current settings as they were.
         /// </summary>
+        /// <summary>
+        /// The receiving side of SyncSettings and GetSettingsFromMainTerminal on this terminal.
+        /// </summary>
+        internal static IDisposable RegisterSettingsOperations()
+        {
+            var set = PluginContext.Operations.RegisterExternalOperation(serviceName, sendSettingsOperationName, json =>
+            {
+                SaveSettings(JsonConvert.DeserializeObject<Dictionary<string, string>>(json));
+                return null;
+            });
+            var get = PluginContext.Operations.RegisterExternalOperation(serviceName, getSettingsOperationName, _ =>
+                JsonConvert.SerializeObject(Settings.Default.Properties.Cast<System.Configuration.SettingsProperty>()
+                    .Where(p => p.PropertyType == typeof(string))
+                    .ToDictionary(p => p.Name, p => (string)Settings.Default[p.Name])));
+            return new CompositeDisposable(set, get);
+        }
+
         static void GetSettingsFromMainTerminal()
         {
             PluginContext.Log.Info("GetSettingsFromMainTerminal");
@@ -197,15 +224,19 @@ namespace Resto.Front.Api.PelraBex
             var response = new YandexEdaClient.ConnectResponse();
             if (!Settings.Default.setting_completed)
             {
-                Configure(ctx);
+                response = Configure(ctx);
+                // Configure has already said why no settings came; setup stays not completed.
+                if (response == null)
+                {
+                    return;
+                }
             }
             else
             {
                 response = YandexEdaClient.GetSettings(ReadToken(), Settings.Default.pos_id, out _, out error);
             }
 
-            // On the Configure path error is never assigned, so this branch always reports success
-            // and sets setting_completed, even when Configure returned early.
+            // On the Configure path error stays empty: a failed setup has returned above.
             if (!string.IsNullOrWhiteSpace(error))
             {
                 PluginContext.Log.Error("При получении настроек произошла ошибка: " + error);
@@ -221,7 +252,7 @@ namespace Resto.Front.Api.PelraBex
 
             ConnectToWebsocket();
         }
-        private void Configure((IViewManager viewManager, IReceiptPrinter printer) ctx)
+        private YandexEdaClient.ConnectResponse Configure((IViewManager viewManager, IReceiptPrinter printer) ctx)
         {
             try
             {
@@ -250,7 +281,7 @@ namespace Resto.Front.Api.PelraBex
                 {
                     PluginContext.Log.Warn("Не удалось считать код");
 
-                    return;
+                    return null;
                 }
 
                 // The raw code is saved before the service confirms it, so a rejected code still
@@ -266,7 +297,7 @@ namespace Resto.Front.Api.PelraBex
                 if (connectResponse == null)
                 {
                     PluginContext.Log.Warn("Не удалось получить настройки");
-                    return;
+                    return null;
                 }
 
                 SaveSettings(connectResponse.settings);
@@ -281,10 +312,14 @@ namespace Resto.Front.Api.PelraBex
                     Settings.Default.hash = connectResponse.hash;
                     SaveToken(connectResponse.access_token);
                 }
+
+                SyncSettings(connectResponse.settings);
+                return connectResponse;
             }
             catch (Exception e)
             {
                 PluginContext.Log.Error($"При попытке получить настройки произошла ошибка {e.Message}");
+                return null;
             }
         }
 

@@ -17,6 +17,10 @@ namespace Resto.Front.Api.PelraBex.Properties
         [UserScopedSetting, DefaultSettingValue("")]
         public string server { get => (string)this[nameof(server)]; set => this[nameof(server)] = value; }
 
+        /// <summary>The service's address for the setup calls of YandexEdaClient.</summary>
+        [UserScopedSetting, DefaultSettingValue("")]
+        public string api_server { get => (string)this[nameof(api_server)]; set => this[nameof(api_server)] = value; }
+
         [UserScopedSetting, DefaultSettingValue("")]
         public string pos_id { get => (string)this[nameof(pos_id)]; set => this[nameof(pos_id)] = value; }
 

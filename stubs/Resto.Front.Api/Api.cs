@@ -66,6 +66,7 @@ namespace Resto.Front.Api
         IReadOnlyList<IPaymentType> GetActivePaymentTypes(string name);
         IRestaurant GetHostRestaurant();
         ITerminalsGroup GetHostTerminalsGroup();
+        ITerminal GetHostTerminal();
         IReadOnlyList<ITerminalsGroup> GetTerminalsGroups();
         IReadOnlyList<ITerminal> GetTerminalsGroupTerminals(ITerminalsGroup group);
         IDisposable RegisterPaymentSystem(IPaymentProcessor processor);

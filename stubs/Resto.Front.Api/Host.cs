@@ -88,6 +88,7 @@ namespace Resto.Front.Api.InMemory
         public IReadOnlyList<IPaymentType> GetActivePaymentTypes(string name) => PaymentTypes.Where(p => p.Name == name).ToList();
         public IRestaurant GetHostRestaurant() => Restaurant;
         public ITerminalsGroup GetHostTerminalsGroup() => HostGroup;
+        public ITerminal GetHostTerminal() => HostTerminal;
         public IReadOnlyList<ITerminalsGroup> GetTerminalsGroups() => TerminalsGroups;
         public IReadOnlyList<ITerminal> GetTerminalsGroupTerminals(ITerminalsGroup group) => ((TerminalsGroup)group).Terminals;
 
