@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.PelraBex.domain;
 
@@ -19,9 +20,14 @@ namespace Resto.Front.Api.PelraBex
         public List<YandexEdaDishOrder> ListOrderProcess { get; } = new List<YandexEdaDishOrder>();
         public List<YandexDishOrderField> ListActual { get; } = new List<YandexDishOrderField>();
 
-        Task SendCommandAsync(string command, object data) => throw new NotImplementedException();
+        /// <summary>Sends a command with its data as one message, the same way SendText does.</summary>
+        Task SendCommandAsync(string command, object data)
+        {
+            SendText(JsonConvert.SerializeObject(new { command, data }));
+            return Task.CompletedTask;
+        }
 
-        void SendToServer(object data) => throw new NotImplementedException();
+        void SendToServer(object data) => SendText(JsonConvert.SerializeObject(data));
 
         void OnCreateOrder(dynamic data) => throw new NotImplementedException();
 

@@ -271,6 +271,7 @@ namespace Resto.Front.Api.PelraBex
         public async Task ReceiveTaskAsync(CancellationToken token)
         {
             String buffer_string = "";
+            Decoder decoder = Encoding.UTF8.GetDecoder();
 
             while (true)
             {
@@ -317,9 +318,9 @@ namespace Resto.Front.Api.PelraBex
                         // the state, so the next pass takes the reconnect branch.
                         if (res.MessageType == WebSocketMessageType.Text)
                         {
-                            // Each chunk is decoded separately, so a multi-byte UTF-8 character
-                            // split across two frames decodes wrongly at the join.
-                            buffer_string += Encoding.UTF8.GetString(buffer.Take(res.Count).ToArray());
+                            // The decoder keeps a multi-byte UTF-8 character that is split across
+                            // two frames until its last byte arrives.
+                            buffer_string += Decode(decoder, buffer, res.Count);
                             PluginContext.Log.Info("Receive: (" + res.EndOfMessage.ToString() + "): " + buffer_string);
 
 
@@ -364,6 +365,7 @@ namespace Resto.Front.Api.PelraBex
         public async Task ReceiveNativeTaskAsync(CancellationToken token)
         {
             String buffer_string = "";
+            Decoder decoder = Encoding.UTF8.GetDecoder();
 
             while (true)
             {
@@ -401,7 +403,7 @@ namespace Resto.Front.Api.PelraBex
 
                         if (res.MessageType == WebSocketMessageType.Text)
                         {
-                            buffer_string += Encoding.UTF8.GetString(buffer.Take(res.Count).ToArray());
+                            buffer_string += Decode(decoder, buffer, res.Count);
                             PluginContext.Log.Info("Receive: (" + res.EndOfMessage.ToString() + "): " + buffer_string);           
                             if (res.EndOfMessage)
                             {
@@ -435,6 +437,13 @@ namespace Resto.Front.Api.PelraBex
         }
 
 
+        static string Decode(Decoder decoder, ArraySegment<byte> buffer, int count)
+        {
+            char[] chars = new char[decoder.GetCharCount(buffer.Array, buffer.Offset, count)];
+            decoder.GetChars(buffer.Array, buffer.Offset, count, chars, 0);
+            return new string(chars);
+        }
+
         /// <summary>
         /// Dispatches by message.type. The checks are independent ifs, so each type matches at most
         /// one block, and unknown types are ignored.
@@ -446,6 +455,20 @@ namespace Resto.Front.Api.PelraBex
             {
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
             };
+
+            // Requests of the 1.0/2.0 protocol carry headers; the reservation, delivery, hall and
+            // uptime notices carry no typed data.
+            JObject json = JToken.Parse(text) as JObject;
+            if (json?["headers"] != null)
+            {
+                await Handle_Message(text);
+                return;
+            }
+            if (json?["data"] == null)
+            {
+                await ShowReceivedMessage(text);
+                return;
+            }
 
             YandexMessage message = JsonConvert.DeserializeObject<YandexMessage>(text, settings);
 

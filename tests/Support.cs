@@ -11,6 +11,7 @@ using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.InMemory;
+using Resto.Front.Api.PelraBex;
 using Resto.Front.Api.PelraBex.Properties;
 using Xunit;
 
@@ -82,6 +83,17 @@ namespace PelraBex.Tests
         }
 
         public void Send(string json) => process.StandardInput.WriteLine(json);
+
+        /// <summary>A socket connected as the plug-in connects, with the token that the code gets.</summary>
+        public YandexSocket Link(string code, bool native = false)
+        {
+            Settings.Default.use_native_websocket = native;
+            var token = YandexEdaClient.Connect(code, "org", "terminal", out _).access_token;
+            var socket = new YandexSocket(WebSocketAddress, "pos-terminal", "license-1", token);
+            socket.InitAsync().Wait();
+            WaitFor("CONNECTED");
+            return socket;
+        }
 
         public void Dispose()
         {
