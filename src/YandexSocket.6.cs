@@ -149,7 +149,7 @@ namespace Resto.Front.Api.PelraBex
                                                             // Moved items are assigned to the first guest of the
                                                             // surviving order. Each call re-reads both orders by
                                                             // id because the previous move changes them.
-                                                            PluginContext.Operations.MoveOrderItemToAnotherOrder(item, PluginContext.Operations.GetOrderById(o.Id), second.Guests.FirstOrDefault(), PluginContext.Operations.GetOrderById(second.Id), PluginContext.Operations.AuthenticateByPin("<PIN>"));
+                                                            PluginContext.Operations.MoveOrderItemToAnotherOrder(item, PluginContext.Operations.GetOrderById(o.Id), second.Guests.FirstOrDefault(), PluginContext.Operations.GetOrderById(second.Id), GetCredentials());
                                                         }
                                                         PluginContext.Operations.DeleteOrder(PluginContext.Operations.GetOrderById(o.Id), GetCredentials());
                                                     }

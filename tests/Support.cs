@@ -45,7 +45,7 @@ namespace PelraBex.Tests
     }
 
     /// <summary>The YandexEda service stand-in, run as a process on a free loopback port.</summary>
-    sealed class ServiceStandIn : IDisposable
+    public sealed class ServiceStandIn : IDisposable
     {
         readonly Process process;
         public readonly BlockingCollection<string> Lines = new BlockingCollection<string>();

@@ -169,7 +169,7 @@ namespace Resto.Front.Api.InMemory
         }
 
         /// <summary>Sums of an order that the host built or changed: price times amount of its lines.</summary>
-        internal static void Recalculate(Order order)
+        public static void Recalculate(Order order)
         {
             var lines = order.Items.OfType<OrderProductItem>().ToList();
             foreach (var line in lines)
