@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Resto.Front.Api.Data.Payments;
 
 namespace Resto.Front.Api.PelraBex
@@ -19,7 +20,7 @@ namespace Resto.Front.Api.PelraBex
 
     public class PaymentTypesApi
     {
-        public bool CanBeUsedForAYandexOrder(IPaymentType type) => throw new NotImplementedException();
+        public bool CanBeUsedForAYandexOrder(IPaymentType type) => type != null && type.Id == PelraBex.PaymentType?.Id;
     }
 
     public class OrganizationApi
@@ -29,7 +30,9 @@ namespace Resto.Front.Api.PelraBex
 
     public class NomenclatureApi
     {
-        public IEnumerable<NomenclatureProduct> Products => throw new NotImplementedException();
+        /// <summary>The host's menu; the host keeps no tags on its products.</summary>
+        public IEnumerable<NomenclatureProduct> Products => PluginContext.Operations.GetHierarchicalMenu().Products
+            .Select(p => new NomenclatureProduct { Id = p.Id, TagGroups = new ProductTagGroup[0], Tags = new ProductTag[0] });
     }
 
     public class NomenclatureProduct
@@ -54,6 +57,13 @@ namespace Resto.Front.Api.PelraBex
     /// <summary>An on/off switch of the senders, read from the settings.</summary>
     public class FeatureSwitch
     {
-        public bool IsOn => throw new NotImplementedException();
+        readonly Func<bool> isOn;
+
+        public FeatureSwitch(Func<bool> isOn)
+        {
+            this.isOn = isOn;
+        }
+
+        public bool IsOn => isOn();
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
+using Resto.Front.Api.Data.Organization.Sections;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Orders;
 
@@ -25,14 +27,29 @@ namespace Resto.Front.Api.PelraBex
         public static void CancelOrder(ulong partner_order_id, string message) => throw new NotImplementedException();
         public static void PendingOrder(ulong partner_order_id) => throw new NotImplementedException();
 
-        public IEnumerable<IOrder> OpenedOrders => throw new NotImplementedException();
-        public IEnumerable<RestaurantSection> OrganisationRestaurantSections => throw new NotImplementedException();
-        public IOrder GetOrderById(Guid id) => throw new NotImplementedException();
-        public int GetOrderNumber(IOrder order) => throw new NotImplementedException();
+        public IEnumerable<IOrder> OpenedOrders => PluginContext.Operations.GetOrders().Where(o => o.Status == OrderStatus.New || o.Status == OrderStatus.Bill);
+
+        /// <summary>The host's halls with each table where the hall's schema places it.</summary>
+        public IEnumerable<RestaurantSection> OrganisationRestaurantSections => PluginContext.Operations.GetRestaurantSections().Select(section =>
+        {
+            var elements = PluginContext.Operations.TryGetSectionSchemaByRestaurantSection(section)?.TableElements ?? new ITableElement[0];
+            return new RestaurantSection
+            {
+                Name = section.Name,
+                Tables = section.Tables.Select(t =>
+                {
+                    var element = elements.FirstOrDefault(e => e.Table?.Id == t.Id);
+                    return new Data.View.RestaurantSectionTable { Id = t.Id, Number = t.Number, RoomId = section.Id, MaxSeats = t.SeatingCapacity, Width = element?.Width ?? 0, Height = element?.Height ?? 0, X = element?.X ?? 0, Y = element?.Y ?? 0 };
+                }).ToArray()
+            };
+        });
+
+        public IOrder GetOrderById(Guid id) => PluginContext.Operations.GetOrderById(id);
+        public int GetOrderNumber(IOrder order) => order.Number;
     }
 
     public class Reserves
     {
-        public IEnumerable<IReserve> GetAllReserves() => throw new NotImplementedException();
+        public IEnumerable<IReserve> GetAllReserves() => PluginContext.Operations.GetReserves();
     }
 }

@@ -48,8 +48,8 @@ namespace Resto.Front.Api.PelraBex
         YandexSocket _socket;
         public static TimeSpan offset;
         public static FrontApi api = new FrontApi();
-        public static FeatureSwitch reservationSettings = new FeatureSwitch();
-        public static FeatureSwitch orderLoader = new FeatureSwitch();
+        public static FeatureSwitch reservationSettings = new FeatureSwitch(() => Settings.Default.reservations_on);
+        public static FeatureSwitch orderLoader = new FeatureSwitch(() => Settings.Default.order_loader_on);
         public static DishTags dishTags;
         public static string OrderSource = "YandexEda";
         readonly string _organization_id;

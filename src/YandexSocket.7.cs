@@ -12,7 +12,7 @@ namespace Resto.Front.Api.PelraBex
         /// <summary>The cashier currently logged in, as the senders report it.</summary>
         public class Session
         {
-            public IUser CurrentStaff => throw new NotImplementedException();
+            public IUser CurrentStaff => GetCredentials().User;
         }
 
         Session session = new Session();

@@ -45,6 +45,14 @@ namespace Resto.Front.Api.PelraBex.Properties
         [UserScopedSetting, DefaultSettingValue("<?xml version=\"1.0\" encoding=\"utf-16\"?><ArrayOfString xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" />")]
         public StringCollection pos_inn { get => (StringCollection)this[nameof(pos_inn)]; set => this[nameof(pos_inn)] = value; }
 
+        /// <summary>Whether SendReservationParameters sends reserves and orders, or only the halls.</summary>
+        [UserScopedSetting, DefaultSettingValue("False")]
+        public bool reservations_on { get => (bool)this[nameof(reservations_on)]; set => this[nameof(reservations_on)] = value; }
+
+        /// <summary>Whether SendAllOrders sends the open orders, or only the halls.</summary>
+        [UserScopedSetting, DefaultSettingValue("False")]
+        public bool order_loader_on { get => (bool)this[nameof(order_loader_on)]; set => this[nameof(order_loader_on)] = value; }
+
         [UserScopedSetting, DefaultSettingValue("")]
         public string ff_table { get => (string)this[nameof(ff_table)]; set => this[nameof(ff_table)] = value; }
     }
