@@ -242,7 +242,7 @@ namespace Resto.Front.Api.PelraBex
                                 // This value is used only for the log line. For pickup orders it
                                 // joins the place eta, picking decision and payment completion
                                 // times with "  /  ".
-                                string sosmsosmososmo = ((delivery.type.ToString() == "pickup") ? (data.order.place.eta + "  /  " + data.order.picking.decision_timestamp + "  /  " + data.order.payment.completed_at) : ((source.type.ToString() != "shop") ? ("" + data.delivery.scheduled_time) : (order.delivery.estimated_time + "\r\n" + order.decision_timestamp)));
+                                string sosmsosmososmo = ((delivery.type.ToString() == "pickup") ? (data.order.place.eta + "  /  " + data.order.picking.decision_timestamp + "  /  " + data.order.payment.completed_at) : ((source.type.ToString() != "shop") ? ("" + delivery.scheduled_time) : (order.delivery.estimated_time + "\r\n" + order.decision_timestamp)));
                                 PluginContext.Log.Info("Yandex: " + sosmsosmososmo);
                                 ListOrderProcess.Add(new YandexEdaDishOrder
                                 {
@@ -298,7 +298,7 @@ namespace Resto.Front.Api.PelraBex
                                                         Price = item.cost,
                                                         Discount = ((double)item.cost - (double)item.total_cost / (double)item.quantity),
                                                         guest = item.nomenclature_measure_unit,
-                                                        inn = (YandexSocket.GetInn(item.id) ?? YandexSocket.GetInn(item.id, pos))
+                                                        inn = (YandexSocket.GetInn((Guid)item.id) ?? YandexSocket.GetInn((Guid)item.id, pos))
                                                     }).ToArray();
                                         }).Invoke(),
                                         status = data.order.status.ToString(),

@@ -327,9 +327,11 @@ namespace Resto.Front.Api.PelraBex
 
                             if (res.EndOfMessage)
                             {
-                                await HandleMessageAsync(buffer_string);
-
+                                // Cleared before handling, so a message whose handling throws does
+                                // not stay in front of the next one.
+                                String message = buffer_string;
                                 buffer_string = "";
+                                await HandleMessageAsync(message);
 
 
                             }
@@ -407,9 +409,11 @@ namespace Resto.Front.Api.PelraBex
                             PluginContext.Log.Info("Receive: (" + res.EndOfMessage.ToString() + "): " + buffer_string);           
                             if (res.EndOfMessage)
                             {
-                                await HandleMessageAsync(buffer_string);
-
+                                // Cleared before handling, so a message whose handling throws does
+                                // not stay in front of the next one.
+                                String message = buffer_string;
                                 buffer_string = "";
+                                await HandleMessageAsync(message);
 
 
                             }

@@ -39,10 +39,7 @@ namespace PelraBex.Tests
 
             service.Send("{\"type\":\"CashBoxStatusCheck\",\"data\":{\"yandex_verification\":true,\"note\":\"" + new string('ж', 1500) + "\"}}");
 
-            var until = DateTime.Now.AddSeconds(20);
-            while (!Settings.Default.yandex_verification && DateTime.Now < until)
-                System.Threading.Thread.Sleep(100);
-            Assert.True(Settings.Default.yandex_verification);
+            Wait.Until(() => Settings.Default.yandex_verification);
         }
 
         [Theory]

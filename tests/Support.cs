@@ -44,6 +44,18 @@ namespace PelraBex.Tests
         }
     }
 
+    static class Wait
+    {
+        /// <summary>Waits up to 20 s for something the plug-in does after a message.</summary>
+        public static void Until(Func<bool> condition)
+        {
+            var until = DateTime.Now.AddSeconds(20);
+            while (!condition() && DateTime.Now < until)
+                System.Threading.Thread.Sleep(100);
+            Assert.True(condition());
+        }
+    }
+
     /// <summary>The YandexEda service stand-in, run as a process on a free loopback port.</summary>
     public sealed class ServiceStandIn : IDisposable
     {
@@ -76,10 +88,12 @@ namespace PelraBex.Tests
         public string WaitFor(string prefix, int seconds = 20)
         {
             var until = DateTime.Now.AddSeconds(seconds);
+            var seen = "";
             while (Lines.TryTake(out var line, until - DateTime.Now > TimeSpan.Zero ? until - DateTime.Now : TimeSpan.Zero))
                 if (line.StartsWith(prefix))
                     return line.Substring(prefix.Length).Trim();
-            throw new TimeoutException("No line " + prefix);
+                else seen += line + "\n";
+            throw new TimeoutException("No line " + prefix + " in " + seen);
         }
 
         public void Send(string json) => process.StandardInput.WriteLine(json);

@@ -335,6 +335,7 @@ namespace Resto.Front.Api.InMemory
 
             public void ChangeEstimatedOrderGuestsCount(int count, IOrderStub order) => OnOrder(order, o => o.GuestNum = count);
             public void ChangeOrderWaiter(IOrderStub order, IUser waiter) => OnOrder(order, o => o.Waiter = waiter);
+            public void ChangeOrderComment(string comment, IOrderStub order) => OnOrder(order, o => o.Comment = comment);
             public void ChangeOrderCookingItemAmount(decimal amount, IOrderCookingItem item, IOrder order) => OnOrder(order, o => ((OrderProductItem)item).Amount = amount);
             public void ChangeOrderModifierItemAmount(decimal amount, IOrder order, IOrderCookingItem item, IOrderModifierItem modifier) => OnOrder(order, o => ((OrderModifierItem)modifier).Amount = amount);
             public void DeleteOrderItem(IOrder order, IOrderRootItem item) => OnOrder(order, o => o.Items = o.Items.Where(i => i.Id != item.Id).ToList());

@@ -278,6 +278,7 @@ namespace Resto.Front.Api.Data.Orders
         public IOrderGuestItem Person { get; set; }
         public decimal ProcessedPaymentsSum { get; set; }
         public bool IsFiscalizedBeforePayment { get; set; }
+        public string Comment { get; set; }
         /// <summary>Set by the host while a cashier has the order open; changes then fail.</summary>
         public bool IsEditing { get; set; }
     }
@@ -329,6 +330,7 @@ namespace Resto.Front.Api.Editors
         void AddOrderModifierItem(decimal amount, IProduct modifier, IProduct modifierGroup, IOrderStub order, INewOrderProductItemStub productItem);
         void ChangeEstimatedOrderGuestsCount(int count, IOrderStub order);
         void ChangeOrderWaiter(IOrderStub order, IUser waiter);
+        void ChangeOrderComment(string comment, IOrderStub order);
         void ChangeOrderCookingItemAmount(decimal amount, IOrderCookingItem item, IOrder order);
         void ChangeOrderModifierItemAmount(decimal amount, IOrder order, IOrderCookingItem item, IOrderModifierItem modifier);
         void DeleteOrderItem(IOrder order, IOrderRootItem item);
