@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
@@ -14,24 +15,45 @@ namespace Resto.Front.Api.PelraBex
     public class CreatePos
     {
         public string version { get; set; }
+        public string pos_id { get; set; }
+        public Place[] places { get; set; } = new Place[0];
+    }
+
+    public class Place
+    {
+        public Guid id { get; set; }
+        public string name { get; set; }
     }
 
     public class UpdateMenu
     {
         public string version { get; set; }
+        public MenuItem[] items { get; set; } = new MenuItem[0];
     }
 
     public class UpdateMenuItems
     {
         public string version { get; set; }
+        public MenuItem[] items { get; set; } = new MenuItem[0];
     }
 
     public class UpdateMenuPrice
     {
+        public MenuItem[] items { get; set; } = new MenuItem[0];
     }
 
     public class MenuValidationRequest
     {
+        public MenuItem[] items { get; set; } = new MenuItem[0];
+    }
+
+    /// <summary>A dish of the service's menu; number is the host product's number.</summary>
+    public class MenuItem
+    {
+        public string number { get; set; }
+        public string name { get; set; }
+        public decimal price { get; set; }
+        public string category { get; set; }
     }
 
     public class OrdersRequest

@@ -31,7 +31,10 @@ namespace Resto.Front.Api.PelraBex
             return Task.CompletedTask;
         }
 
-        void SendToServer(object data) => SendText(JsonConvert.SerializeObject(data));
+        internal void SendToServer(object data) => SendText(JsonConvert.SerializeObject(data));
+
+        /// <summary>The socket made last; the menu and order handlers answer the service through it.</summary>
+        internal static YandexSocket Instance { get; private set; }
 
         /// <summary>
         /// Creates the service's delivery or pickup order in the host: on the table whose number is

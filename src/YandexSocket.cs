@@ -54,6 +54,7 @@ namespace Resto.Front.Api.PelraBex
             this.pos_id = pos_id;
             this.token = token;
             this.license_id = license_id;
+            Instance = this;
 
         }
 
