@@ -60,9 +60,13 @@ namespace Resto.Front.Api.PelraBex
         /// <summary>Answers, with the request id, the dishes that the host has no active product for.</summary>
         public void MenuValidation(MenuValidationRequest request, int request_id)
         {
-            var missing = request.items.Where(i => !PluginContext.Operations.GetHierarchicalMenu().Products.Any(p => p.IsActive && p.Number == i.number)).Select(i => i.number).ToArray();
+            var missing = MissingItems(request.items);
             YandexSocket.Instance.SendToServer(new { type = "MenuValidation", request_id, data = new { valid = missing.Length == 0, missing } });
         }
+
+        /// <summary>The numbers of the dishes that the host has no active product for.</summary>
+        public string[] MissingItems(IEnumerable<MenuItem> items) =>
+            items.Where(i => !PluginContext.Operations.GetHierarchicalMenu().Products.Any(p => p.IsActive && p.Number == i.number)).Select(i => i.number).ToArray();
 
         void SetItems(IEnumerable<MenuItem> items)
         {

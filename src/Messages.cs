@@ -47,29 +47,40 @@ namespace Resto.Front.Api.PelraBex
         public MenuItem[] items { get; set; } = new MenuItem[0];
     }
 
-    /// <summary>A dish of the service's menu; number is the host product's number.</summary>
+    /// <summary>A dish of the service's menu, or a line of its order; number is the host product's number.</summary>
     public class MenuItem
     {
         public string number { get; set; }
         public string name { get; set; }
         public decimal price { get; set; }
         public string category { get; set; }
+        public decimal quantity { get; set; }
     }
 
+    /// <summary>An order of the service; order_id is the service's id, which the host order keeps as its external number.</summary>
     public class OrdersRequest
     {
+        public ulong order_id { get; set; }
+        public string table { get; set; }
+        public string customer { get; set; }
+        public MenuItem[] items { get; set; } = new MenuItem[0];
     }
 
     public class OrderStatusChange
     {
+        public ulong order_id { get; set; }
+        public string status { get; set; }
     }
 
     public class RefundRequest
     {
+        public ulong order_id { get; set; }
+        public decimal sum { get; set; }
     }
 
     public class PromoCodeValidationRequest
     {
+        public string code { get; set; }
     }
 
     public class ReboundErrorRequest

@@ -87,6 +87,7 @@ namespace Resto.Front.Api
         IReadOnlyList<IRestaurantSection> GetRestaurantSections();
         ISectionSchema TryGetSectionSchemaByRestaurantSection(IRestaurantSection section);
         IHierarchicalMenu GetHierarchicalMenu();
+        IReadOnlyList<IDiscountType> GetDiscountTypes();
         IProduct GetProductById(Guid id);
         IUser GetUserById(Guid id);
         ICredentials AuthenticateByPin(string pin);

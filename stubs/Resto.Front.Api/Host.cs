@@ -1,5 +1,5 @@
 // Stand-in for the POS front host itself: a plain in-memory host behind PluginContext. It keeps a
-// restaurant, its terminals, halls, menu, users, payment types, orders and reserves; each
+// restaurant, its terminals, halls, menu, discounts, users, payment types, orders and reserves; each
 // operation makes the plain state change its name says. Popups, messages and log lines are kept
 // (and printed) so that the example and tests can read them.
 using System;
@@ -37,6 +37,7 @@ namespace Resto.Front.Api.InMemory
         public Terminal HostTerminal { get; set; }
         public List<RestaurantSection> Sections { get; } = new List<RestaurantSection>();
         public List<Product> Products { get; } = new List<Product>();
+        public List<DiscountType> DiscountTypes { get; } = new List<DiscountType>();
         public List<User> Users { get; } = new List<User>();
         public List<PaymentType> PaymentTypes { get; } = new List<PaymentType>();
         public List<Order> Orders { get; } = new List<Order>();
@@ -144,6 +145,7 @@ namespace Resto.Front.Api.InMemory
         public IReadOnlyList<IRestaurantSection> GetRestaurantSections() => Sections;
         public ISectionSchema TryGetSectionSchemaByRestaurantSection(IRestaurantSection section) => ((RestaurantSection)section).Schema;
         public IHierarchicalMenu GetHierarchicalMenu() => new HierarchicalMenu { Products = Products };
+        public IReadOnlyList<IDiscountType> GetDiscountTypes() => DiscountTypes;
         public IProduct GetProductById(Guid id) => Products.FirstOrDefault(p => p.Id == id) ?? throw new EntityNotFoundException(id, $"Product {id} not found");
         public IUser GetUserById(Guid id) => Users.FirstOrDefault(u => u.Id == id) ?? throw new EntityNotFoundException(id, $"User {id} not found");
 
@@ -336,6 +338,7 @@ namespace Resto.Front.Api.InMemory
             public void ChangeEstimatedOrderGuestsCount(int count, IOrderStub order) => OnOrder(order, o => o.GuestNum = count);
             public void ChangeOrderWaiter(IOrderStub order, IUser waiter) => OnOrder(order, o => o.Waiter = waiter);
             public void ChangeOrderComment(string comment, IOrderStub order) => OnOrder(order, o => o.Comment = comment);
+            public void ChangeOrderExternalNumber(string externalNumber, IOrderStub order) => OnOrder(order, o => o.ExternalNumber = externalNumber);
             public void ChangeOrderCookingItemAmount(decimal amount, IOrderCookingItem item, IOrder order) => OnOrder(order, o => ((OrderProductItem)item).Amount = amount);
             public void ChangeOrderModifierItemAmount(decimal amount, IOrder order, IOrderCookingItem item, IOrderModifierItem modifier) => OnOrder(order, o => ((OrderModifierItem)modifier).Amount = amount);
             public void DeleteOrderItem(IOrder order, IOrderRootItem item) => OnOrder(order, o => o.Items = o.Items.Where(i => i.Id != item.Id).ToList());

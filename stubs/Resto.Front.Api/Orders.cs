@@ -160,6 +160,19 @@ namespace Resto.Front.Api.Data.Orders
         IClient Client { get; }
     }
 
+    /// <summary>A discount the host can apply; its name is the promo code that names it.</summary>
+    public interface IDiscountType
+    {
+        string Name { get; }
+        bool IsActive { get; }
+    }
+
+    public class DiscountType : IDiscountType
+    {
+        public string Name { get; set; }
+        public bool IsActive { get; set; } = true;
+    }
+
     public class OrderGuestItem : IOrderGuestItem, INewOrderGuestItemStub
     {
         public Guid Id { get; set; } = Guid.NewGuid();
@@ -331,6 +344,7 @@ namespace Resto.Front.Api.Editors
         void ChangeEstimatedOrderGuestsCount(int count, IOrderStub order);
         void ChangeOrderWaiter(IOrderStub order, IUser waiter);
         void ChangeOrderComment(string comment, IOrderStub order);
+        void ChangeOrderExternalNumber(string externalNumber, IOrderStub order);
         void ChangeOrderCookingItemAmount(decimal amount, IOrderCookingItem item, IOrder order);
         void ChangeOrderModifierItemAmount(decimal amount, IOrder order, IOrderCookingItem item, IOrderModifierItem modifier);
         void DeleteOrderItem(IOrder order, IOrderRootItem item);
