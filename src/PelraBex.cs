@@ -173,10 +173,6 @@ namespace Resto.Front.Api.PelraBex
         }
 
         /// <summary>
-        /// Asks the group's main terminal for its settings through an external call and stores them
-        /// here. An exception is logged and swallowed, leaving the current settings as they were.
-        /// </summary>
-        /// <summary>
         /// The receiving side of SyncSettings and GetSettingsFromMainTerminal on this terminal.
         /// </summary>
         internal static IDisposable RegisterSettingsOperations()
@@ -193,6 +189,10 @@ namespace Resto.Front.Api.PelraBex
             return new CompositeDisposable(set, get);
         }
 
+        /// <summary>
+        /// Asks the group's main terminal for its settings through an external call and stores them
+        /// here. An exception is logged and swallowed, leaving the current settings as they were.
+        /// </summary>
         static void GetSettingsFromMainTerminal()
         {
             PluginContext.Log.Info("GetSettingsFromMainTerminal");
