@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.PelraBex.Properties;
 using System.Threading.Tasks;
 
@@ -61,12 +62,14 @@ namespace Resto.Front.Api.PelraBex
         public void MenuValidation(MenuValidationRequest request, int request_id)
         {
             var missing = MissingItems(request.items);
-            YandexSocket.Instance.SendToServer(new { type = "MenuValidation", request_id, data = new { valid = missing.Length == 0, missing } });
+            YandexSocket.Answer("MenuValidation", request_id, new { valid = missing.Length == 0, missing });
         }
 
         /// <summary>The numbers of the dishes that the host has no active product for.</summary>
-        public string[] MissingItems(IEnumerable<MenuItem> items) =>
-            items.Where(i => !PluginContext.Operations.GetHierarchicalMenu().Products.Any(p => p.IsActive && p.Number == i.number)).Select(i => i.number).ToArray();
+        public string[] MissingItems(IEnumerable<MenuItem> items) => items.Where(i => ActiveProduct(i.number) == null).Select(i => i.number).ToArray();
+
+        /// <summary>The host's active product with the number, or null.</summary>
+        public IProduct ActiveProduct(string number) => PluginContext.Operations.GetHierarchicalMenu().Products.FirstOrDefault(p => p.IsActive && p.Number == number);
 
         void SetItems(IEnumerable<MenuItem> items)
         {

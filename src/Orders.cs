@@ -33,33 +33,33 @@ namespace Resto.Front.Api.PelraBex
             {
                 var error = table == null ? $"Стол {request.table} не найден" : "Нет в меню: " + string.Join(", ", missing);
                 PluginContext.Log.Error($"Заказ {GetExternalOrderId(request.order_id)} не создан: {error}");
-                Answer("CreateOrder", request_id, new { request.order_id, error });
+                YandexSocket.Answer("CreateOrder", request_id, new { request.order_id, error });
                 return;
             }
             var session = PluginContext.Operations.CreateEditSession();
             var order = session.CreateOrder(new[] { table });
             var guest = session.AddOrderGuest(request.customer, order);
             foreach (var item in request.items)
-                session.AddOrderProductItem(item.quantity, PluginContext.Operations.GetHierarchicalMenu().Products.First(p => p.IsActive && p.Number == item.number), order, guest);
+                session.AddOrderProductItem(item.quantity, Menu.worker.ActiveProduct(item.number), order, guest);
             session.ChangeOrderExternalNumber(GetExternalOrderId(request.order_id), order);
             var created = PluginContext.Operations.SubmitChanges(session, YandexSocket.GetCredentials()).Get(order);
             request_ids[request_id] = new YandexOrder { ExternalOrderId = request.order_id };
-            Answer("CreateOrder", request_id, new { request.order_id, number = created.Number });
+            YandexSocket.Answer("CreateOrder", request_id, new { request.order_id, number = created.Number });
         }
 
         /// <summary>Answers whether the host has an active product for every item, naming those it has not.</summary>
         public static void OrderValidation(OrdersRequest request, int request_id)
         {
             var missing = Menu.worker.MissingItems(request.items);
-            Answer("OrderValidation", request_id, new { request.order_id, valid = missing.Length == 0, missing });
+            YandexSocket.Answer("OrderValidation", request_id, new { request.order_id, valid = missing.Length == 0, missing });
         }
 
         public static void OnOrderItemCountRequest(OrdersRequest request, int request_id) =>
-            Answer("OrderItemCountRequest", request_id, new { request.order_id, count = HostOrder(request.order_id)?.Items.Count ?? 0 });
+            YandexSocket.Answer("OrderItemCountRequest", request_id, new { request.order_id, count = HostOrder(request.order_id)?.Items.Count ?? 0 });
 
         /// <summary>A promo code is valid when it names a discount the host can apply.</summary>
         public static void OnPromoCodeValidationRequest(PromoCodeValidationRequest request, int request_id) =>
-            Answer("PromoCodeValidationRequest", request_id, new { request.code, valid = PluginContext.Operations.GetDiscountTypes().Any(d => d.IsActive && d.Name == request.code) });
+            YandexSocket.Answer("PromoCodeValidationRequest", request_id, new { request.code, valid = PluginContext.Operations.GetDiscountTypes().Any(d => d.IsActive && d.Name == request.code) });
 
         /// <summary>A cancelled order is removed from the host; any other status is told to the cashier.</summary>
         public static void StatusChange(OrderStatusChange request)
@@ -90,8 +90,6 @@ namespace Resto.Front.Api.PelraBex
             PluginContext.Operations.AddNotificationMessage($"Заказ {GetExternalOrderId(partner_order_id)} ожидает подтверждения Яндекс.Еды", "YandexEda");
 
         static IOrder HostOrder(ulong externalOrderId) => PluginContext.Operations.GetOrders().FirstOrDefault(o => o.ExternalNumber == GetExternalOrderId(externalOrderId));
-
-        static void Answer(string type, int request_id, object data) => YandexSocket.Instance.SendToServer(new { type, request_id, data });
 
         public IEnumerable<IOrder> OpenedOrders => PluginContext.Operations.GetOrders().Where(o => o.Status == OrderStatus.New || o.Status == OrderStatus.Bill);
 

@@ -36,6 +36,9 @@ namespace Resto.Front.Api.PelraBex
         /// <summary>The socket made last; the menu and order handlers answer the service through it.</summary>
         internal static YandexSocket Instance { get; private set; }
 
+        /// <summary>Answers a service message of the type, with its request id.</summary>
+        internal static void Answer(string type, int request_id, object data) => Instance.SendToServer(new { type, request_id, data });
+
         /// <summary>
         /// Creates the service's delivery or pickup order in the host: on the table whose number is
         /// the source name, or for a shop order on a free table of the section "Доставка", with the
@@ -60,7 +63,7 @@ namespace Resto.Front.Api.PelraBex
             var guest = session.AddOrderGuest($"{customer["contact"]?["first_name"]} {customer["contact"]?["last_name"]}".Trim(), newOrder);
             foreach (JToken item in order["cart"]["items"])
             {
-                var product = PluginContext.Operations.GetHierarchicalMenu().Products.FirstOrDefault(p => p.IsActive && p.Number == (string)item["vendor_code"]);
+                var product = Menu.worker.ActiveProduct((string)item["vendor_code"]);
                 if (product == null)
                 {
                     CreateOrderError($"Товар <b>{item["name"]}</b> ({item["vendor_code"]}) не найден в меню");
