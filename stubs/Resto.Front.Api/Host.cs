@@ -179,6 +179,8 @@ namespace Resto.Front.Api.InMemory
             order.FullSum = order.ResultSum = lines.Sum(l => l.ResultSum);
         }
 
+        int NextNumber() => Orders.Select(o => o.Number).DefaultIfEmpty().Max() + 1;
+
         Order Editable(IOrder order)
         {
             var o = (Order)order;
@@ -214,7 +216,7 @@ namespace Resto.Front.Api.InMemory
                 return new[] { original };
             var parts = groups.Select(g => new Order
             {
-                Number = Orders.Max(o => o.Number) + 1,
+                Number = NextNumber(),
                 Tables = original.Tables,
                 Waiter = original.Waiter,
                 Guests = original.Guests,
@@ -307,7 +309,7 @@ namespace Resto.Front.Api.InMemory
                 order.Waiter = waiter;
                 Changes.Add(() =>
                 {
-                    order.Number = host.Orders.Select(o => o.Number).DefaultIfEmpty().Max() + 1;
+                    order.Number = host.NextNumber();
                     host.Orders.Add(order);
                 });
                 Touched.Add(order);
