@@ -475,7 +475,7 @@ namespace Resto.Front.Api.PelraBex
                 return;
             }
 
-            YandexMessage message = JsonConvert.DeserializeObject<YandexMessage>(text, settings);
+            YandexMessage message = json.ToObject<YandexMessage>(JsonSerializer.Create(settings));
 
             if (message.type.Equals("CreatePos"))
             {
