@@ -41,7 +41,7 @@ namespace Resto.Front.Api.PelraBex
                                                     table_id = x.Table?.Id,
                                                     shortName = x.Table?.Number,
                                                     reserve_id = x.Reserve?.Id,
-                                                    reserve_type = x.Order?.ReserveId != null ? (ReservationType?)(x.Reserve.IsBanquet ? ReservationType.Banquet : ReservationType.Normal) : null,
+                                                    reserve_type = x.Order?.ReserveId != null ? (ReservationType?)((x.Reserve?.IsBanquet ?? x.Order.IsBanquetOrder) ? ReservationType.Banquet : ReservationType.Normal) : null,
                                                     datetime_from = x.Reserve?.EstimatedStartTime.FormatIsoDateTimeWithOffset(PelraBex.offset),
                                                     date = x.Reserve?.EstimatedStartTime.ToString("yyyy-MM-dd"),
                                                     time_from = x.Reserve?.EstimatedStartTime.FormatIsoTimeWithOffset(PelraBex.offset),

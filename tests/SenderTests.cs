@@ -49,6 +49,23 @@ namespace PelraBex.Tests
         }
 
         [Fact]
+        public void SendReservationParameters_types_a_banquet_bound_to_an_open_order_by_its_reserve_and_by_its_order()
+        {
+            Settings.Default.reservations_on = true;
+            var table = host.Sections[0].Tables[1];
+            var banquetOrder = new HostOrder { Tables = new[] { table }, IsBanquetOrder = true };
+            var banquet = new Reserve { IsBanquet = true, Tables = new[] { table }, Order = banquetOrder };
+            banquetOrder.ReserveId = banquet.Id;
+            host.Orders.Add(banquetOrder);
+            host.Reserves.Add(banquet);
+            link.Socket.SendReservationParameters(new Reserves(), new Orders(), 2);
+
+            var rows = Sent("guests.get.reservations.request")["reservations"].Single()["tables"].Where(t => (Guid?)t["hasorder"] == banquetOrder.Id);
+            Assert.Equal(new int?[] { (int)ReservationType.Banquet, (int)ReservationType.Banquet }, rows.Select(t => (int?)t["reserve_type"]));
+            Assert.Equal(new Guid?[] { banquet.Id, null }, rows.Select(t => (Guid?)t["reserve_id"]));
+        }
+
+        [Fact]
         public void SendReservationParameters_sends_the_layout_and_the_current_staff_when_reservations_are_off()
         {
             link.Socket.SendReservationParameters(new Reserves(), new Orders(), 2);
