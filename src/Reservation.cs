@@ -120,7 +120,7 @@ namespace Resto.Front.Api.PelraBex
     {
         public bool Delete { get; set; }
         public string Number { get; set; }
-        public int Quantity { get; set; }
+        public decimal Quantity { get; set; }
         public Modificator[] Modificators { get; set; } = new Modificator[0];
     }
 

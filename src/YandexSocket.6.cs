@@ -765,7 +765,7 @@ namespace Resto.Front.Api.PelraBex
                                         CancelReservationRequest request1 = JObject.Parse(data).ToObject<CancelReservationRequest>();
                                         // The id is tried first as the reservation's own id and
                                         // then as an external id.
-                                        IReserve reserve = PluginContext.Operations.GetReserveById(request1.ReserveId) ?? PluginContext.Operations.TryGetReserveByExternalId(request1.ReserveId);
+                                        IReserve reserve = PluginContext.Operations.GetReserves().FirstOrDefault(r => r.Id == request1.ReserveId) ?? PluginContext.Operations.TryGetReserveByExternalId(request1.ReserveId);
                                         // These exceptions become 404 for a missing reservation
                                         // and 409 for a closed reservation or a banquet already
                                         // started, through the handlers below.

@@ -287,29 +287,35 @@ namespace PelraBex.Tests
                 guest_count = 6,
                 duration = 90,
                 comment = "Торт",
-                orders = new[] { new { items = new object[] { new { number = "101", quantity = 3 }, new { number = "201", quantity = 1 } } } }
+                orders = new[] { new { items = new object[] { new { number = "101", quantity = 1.5m }, new { number = "201", quantity = 1m } } } }
             });
 
             Assert.Equal("success", (string)reply["body"]["status"]);
             Assert.Equal(6, banquet.GuestsCount);
             Assert.Equal(TimeSpan.FromMinutes(90), banquet.Duration);
             Assert.Equal("Торт", banquet.Comment);
-            Assert.Equal(3 * 350m + 150m, banquet.Order.ResultSum);
+            Assert.Equal(1.5m, banquet.Order.Items.OfType<IOrderProductItem>().Single(i => i.Product.Number == "101").Amount);
+            Assert.Equal(1.5m * 350m + 150m, banquet.Order.ResultSum);
         }
 
         [Fact]
-        public void V2_remove_reservation_answers_404_unknown_409_closed_and_cancels_otherwise()
+        public void V2_remove_reservation_answers_404_unknown_409_closed_and_cancels_by_own_or_external_id()
         {
             var closed = new Reserve { Status = ReserveStatus.Closed };
             var active = new Reserve();
             host.Reserves.Add(closed);
+            var external = new Reserve { ExternalId = Guid.NewGuid() };
             host.Reserves.Add(active);
+            host.Reserves.Add(external);
 
             Assert.Equal(404, Code(link.Ask("2.0", "remove_reservation", data: new { reserve_uuid = Guid.NewGuid() })));
             Assert.Equal(409, Code(link.Ask("2.0", "remove_reservation", data: new { reserve_uuid = closed.Id })));
             link.Ask("2.0", "remove_reservation", data: new { reserve_uuid = active.Id, reserve_cancel_reason_code = "ClientRefused" });
 
+            link.Ask("2.0", "remove_reservation", data: new { reserve_uuid = external.ExternalId, reserve_cancel_reason_code = "ClientNotAppeared" });
+
             Assert.Equal(CancelReason.ClientRefused, active.CancelReason);
+            Assert.Equal(CancelReason.ClientNotAppeared, external.CancelReason);
         }
 
         [Fact]
