@@ -158,11 +158,12 @@ namespace Resto.Front.Api.PelraBex
         }
 
         /// <summary>
-        /// Each call creates a new socket and pushes it without disposing the previous one, so
-        /// every run of Setting adds another connection.
+        /// Each call closes the previous socket before it creates and pushes a new one, so a
+        /// repeated run of Setting keeps one connection.
         /// </summary>
         private void ConnectToWebsocket()
         {
+            _socket?.Dispose();
             var token = ReadToken();
             var socket = new YandexSocket(Settings.Default.server, Settings.Default.pos_id, PluginContext.Operations.GetHostRestaurant().IikoUid, token);
             // The connection is started without being awaited; LogExceptions is expected to report
@@ -338,9 +339,15 @@ namespace Resto.Front.Api.PelraBex
 
             foreach (var setting in settings)
             {
-                // The key must already exist in Settings, because the indexer throws for an
-                // unknown key before the try below begins.
-                var oldValue = Settings.Default[setting.Key].ToString();
+                // A key that Settings does not define is skipped, so the other keys and the token
+                // are still saved.
+                if (Settings.Default.Properties[setting.Key] == null)
+                {
+                    PluginContext.Log.Error($"Настройка {setting.Key} не найдена");
+                    continue;
+                }
+
+                var oldValue = Settings.Default[setting.Key];
                 try
                 {
                     Settings.Default[setting.Key] = setting.Value;
@@ -367,12 +374,11 @@ namespace Resto.Front.Api.PelraBex
                 return;
             }
 
-            // PaymentRequired leaves the message empty, and so does any status not listed, so an
-            // empty popup is shown. Unauthorized returns before any popup appears.
+            // Unauthorized returns before any popup appears.
             switch (error)
             {
-                //Не оплачено
                 case HttpStatusCode.PaymentRequired:
+                    statusMessage = "Не оплачено";
                     break;
                 case HttpStatusCode.BadRequest:
                     statusMessage = "Ошибка получения настроек";
@@ -388,6 +394,7 @@ namespace Resto.Front.Api.PelraBex
                     statusMessage = "Настройки не найдены";
                     break;
                 case HttpStatusCode.InternalServerError:
+                default:
                     statusMessage = "Неизвестная ошибка";
                     break;
             }
@@ -475,7 +482,7 @@ namespace Resto.Front.Api.PelraBex
 
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            PluginContext.Log.Error(e.ToString());
+            PluginContext.Log.Error(e.ExceptionObject.ToString());
         }
 
         private void OnOrderSplitByCashRegisters((IOrder originalOrder, Guid[] ids, IUser viewManager) ctx)
@@ -511,6 +518,7 @@ namespace Resto.Front.Api.PelraBex
         /// </summary>
         private static void InitializeUiDispatcher()
         {
+            // Only an Application started here is shut down by ShutdownUiDispatcher.
             if (Application.Current != null) return;
 
             using (var uiThreadStartedSignal = new ManualResetEvent(false))
@@ -532,12 +540,16 @@ namespace Resto.Front.Api.PelraBex
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
                 uiThreadStartedSignal.WaitOne();
+                uiDispatcherStarted = true;
             }
         }
 
+        static bool uiDispatcherStarted;
+
         private static void ShutdownUiDispatcher()
         {
-            Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
+            if (uiDispatcherStarted)
+                Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
         }
     }
 }

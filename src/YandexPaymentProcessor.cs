@@ -105,15 +105,15 @@ namespace Resto.Front.Api.PelraBex
                     });
 
 
-                    var newOrder = PluginContext.Operations.GetOrderById(order.Id);
-                    YandexSocket.ConvertToYandexOrder(newOrder, pointOfSale);
-
+                    // The flag is cleared before the order becomes current and is sent, so a
+                    // confirmation that arrives right after that is kept.
+                    FastFood.Paid = false;
                     // FastFood holds one current order, so only one Pay can be waiting for
                     // confirmation at a time; the finally block clears it.
                     FastFood.CurrentOrder = order;
-                    // The flag is cleared only after the order has been sent, so a confirmation
-                    // that arrives in that gap is wiped out.
-                    FastFood.Paid = false;
+
+                    var newOrder = PluginContext.Operations.GetOrderById(order.Id);
+                    YandexSocket.ConvertToYandexOrder(newOrder, pointOfSale);
 
                     while (!close)
                     {
@@ -155,7 +155,11 @@ namespace Resto.Front.Api.PelraBex
             }
             catch (Exception e)
             {
+                // A failure of the finally block replaces the payment's own result, so an order
+                // that was not paid still fails here.
                 PluginContext.Log.Error(e.ToString());
+                if (!FastFood.Paid)
+                    throw new PaymentActionFailedException(e.Message, false);
             }
         }
 

@@ -59,10 +59,12 @@ namespace PelraBex.Tests
                 Resto.Front.Api.PelraBex.PelraBex.RegisterSettingsOperations();
             }
             host.HostTerminal = host.HostGroup.Terminals[0];
+            Settings.Default.hash = null;
 
-            Resto.Front.Api.PelraBex.PelraBex.SyncSettings(new Dictionary<string, string> { ["pos_id"] = "pos-7", ["server"] = "ws://127.0.0.1:1/ws" });
+            Resto.Front.Api.PelraBex.PelraBex.SyncSettings(new Dictionary<string, string> { ["unknown_setting"] = "1", ["hash"] = "h-7", ["pos_id"] = "pos-7", ["server"] = "ws://127.0.0.1:1/ws" });
 
             Assert.Equal("pos-7", Settings.Default.pos_id);
+            Assert.Equal("h-7", Settings.Default.hash);
             Assert.Contains("INFO: Sending settings to Касса 2", host.LogLines);
             Assert.Contains("INFO: Sending settings to Касса 3", host.LogLines);
             Assert.DoesNotContain("INFO: Sending settings to Касса 1", host.LogLines);

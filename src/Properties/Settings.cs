@@ -4,8 +4,7 @@ using System.Configuration;
 namespace Resto.Front.Api.PelraBex.Properties
 {
     /// <summary>
-    /// The plug-in's user-scoped settings; every string has an empty default, because
-    /// SaveSettings reads the old value with ToString before writing a new one.
+    /// The plug-in's user-scoped settings; every string has an empty default.
     /// </summary>
     internal sealed class Settings : ApplicationSettingsBase
     {
