@@ -130,8 +130,8 @@ namespace Resto.Front.Api.PelraBex
         public string description { get; set; }
         public string itemStatus { get; set; }
         public OrderPositionType orderType { get; set; }
-        public decimal itemSum { get; set; }
-        public decimal itemResultSum { get; set; }
+        public decimal? itemSum { get; set; }
+        public decimal? itemResultSum { get; set; }
         public Item[] spentOnServeItems { get; set; }
         public ModifierItemId[] modifiers { get; set; }
         public TagsEntity[] tags { get; set; }

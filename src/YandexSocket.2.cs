@@ -363,9 +363,10 @@ namespace Resto.Front.Api.PelraBex
                 var session = PluginContext.Operations.CreateEditSession(); //Открываем сессию
                 CreateClient(data, session, out var client); //Создаем клиента
                 
-                // A plain reserve takes no duration, guest count or pre-order items from the
-                // request. The response therefore shows the values the API assigned.
+                // A plain reserve takes no pre-order items from the request.
                 var reserveStub = session.CreateReserve(startTime, "Eda", client, tables); //Создаем резерв
+                session.ChangeReserveDuration(TimeSpan.FromMinutes(data.Duration.Value), reserveStub);
+                session.ChangeReserveGuestsCount(data.GuestCount.Value, reserveStub);
                 if (!string.IsNullOrEmpty(data.Comment))
                 {
                     session.ChangeReserveComment(data.Comment, reserveStub);

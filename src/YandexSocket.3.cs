@@ -79,10 +79,10 @@ namespace Resto.Front.Api.PelraBex
             {
                 // A clash is counted when the new start falls inside an existing slot, or the new
                 // end does, or an existing slot lies strictly inside the new one. Existing slots
-                // run from start inclusive to start plus duration exclusive. For example, an
-                // existing reserve at 18:00 for 2 h clashes with a new 19:00–21:00 booking, but
-                // not with one starting at 20:00.
-                return (x.EstimatedStartTime <= startDate && startDate < x.EstimatedStartTime + x.Duration) || (x.EstimatedStartTime <= endDate && endDate < x.EstimatedStartTime + x.Duration) ||
+                // run from start inclusive to start plus duration exclusive, and the new one ends
+                // exclusive too. For example, an existing reserve at 18:00 for 2 h clashes with a
+                // new 19:00–21:00 booking, but not with one starting at 20:00 or ending at 18:00.
+                return (x.EstimatedStartTime <= startDate && startDate < x.EstimatedStartTime + x.Duration) || (x.EstimatedStartTime < endDate && endDate <= x.EstimatedStartTime + x.Duration) ||
                         (x.EstimatedStartTime > startDate && x.EstimatedStartTime + x.Duration < endDate);
             }).ToList().Any())
             {
@@ -121,12 +121,12 @@ namespace Resto.Front.Api.PelraBex
                     reservation_time = reserve.EstimatedStartTime.ToString("HH:mm:ss"),
                     server_time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                     total_guests = reserve.GuestsCount,
-                    duration_min = reserve.Duration,
+                    duration_min = reserve.Duration.TotalMinutes,
                     reservation_comment = reserve.Comment,
                     order_items = new object[] {
-                        new { new_order_id = order.Number, order_id = order.Id, waiter_id = order.Waiter.Id,
+                        new { new_order_id = order.Number, order_id = order.Id, waiter_id = order.Waiter?.Id,
                         items = order.Items.OfType<IOrderProductItem>().Select( i => new {
-                            item_number = i.Product.Number, quantity = i.Amount, modifiers = OperationArgumentExtensions.GetSimpleModifiers(i.Product).Select(mod => new { item_number = mod.Product.Id, quantity = mod.DefaultAmount }).ToArray() }).ToArray()
+                            item_number = i.Product.Number, quantity = i.Amount, modifiers = i.AssignedModifiers.Select(mod => new { item_number = mod.Product.Number, quantity = mod.Amount }).ToArray() }).ToArray()
                          }
                     },
                     client = new

@@ -41,7 +41,7 @@ namespace Resto.Front.Api.PelraBex
                                                     table_id = x.Table?.Id,
                                                     shortName = x.Table?.Number,
                                                     reserve_id = x.Reserve?.Id,
-                                                    reserve_type = x.Order?.ReserveId != null ? (ReservationType?)((x.Reserve?.IsBanquet ?? x.Order.IsBanquetOrder) ? ReservationType.Banquet : ReservationType.Normal) : null,
+                                                    reserve_type = x.Reserve != null || x.Order?.ReserveId != null ? (ReservationType?)((x.Reserve?.IsBanquet ?? x.Order.IsBanquetOrder) ? ReservationType.Banquet : ReservationType.Normal) : null,
                                                     datetime_from = x.Reserve?.EstimatedStartTime.FormatIsoDateTimeWithOffset(PelraBex.offset),
                                                     date = x.Reserve?.EstimatedStartTime.ToString("yyyy-MM-dd"),
                                                     time_from = x.Reserve?.EstimatedStartTime.FormatIsoTimeWithOffset(PelraBex.offset),
@@ -344,8 +344,8 @@ namespace Resto.Front.Api.PelraBex
                     description = item.ProductItem.Description,
                     itemStatus = item.Status?.ToString(),
                     orderType = item.ProductItem.OrderType,
-                    itemSum = (item.ProductItem as IOrderProductItem).Sum,
-                    itemResultSum = (item.ProductItem as IOrderProductItem).ResultSum,
+                    itemSum = (item.ProductItem as IOrderProductItem)?.Sum,
+                    itemResultSum = (item.ProductItem as IOrderProductItem)?.ResultSum,
                     spentOnServeItems = item is IOrderProductItem spentItem ? spentItem.SpentOnServeItems.Select(a => new Item()
                     {
                         discount = 0,
@@ -416,7 +416,7 @@ namespace Resto.Front.Api.PelraBex
                     }
 
                     else if (p.orderType == OrderPositionType.OrderNonRemovable)
-                        p.tags = groups.Select(x => new TagsEntity
+                        p.tags = groups.Where(x => x.Deleted == null).Select(x => new TagsEntity
                         {
                             Id = x.Id,
                             Tags = x.Tags.Where(y => y.Deleted == null).ToArray()
@@ -433,6 +433,7 @@ namespace Resto.Front.Api.PelraBex
                         return ItemId != null ? item.Id == ItemId : true;
                     })
                     .Select(root => root is IOrderCookingItem cookingItem ? cookingItem : null)
+                    .Where(cookingItem => cookingItem != null)
                 .Select(cookingItem => new OrdersList
                 {
                     hasGuest = cookingItem.Person != null,
@@ -494,7 +495,7 @@ namespace Resto.Front.Api.PelraBex
                             };
                         })
                         .ToArray(),
-                        ProductsListPrinted = item.Items.Select(item => item as IOrderCookingItem).Select(item =>
+                        ProductsListPrinted = item.Items.Select(item => item as IOrderCookingItem).Where(item => item.PrintTime != null).Select(item =>
                         {
                             return new ProductListPrinted
                             {
@@ -503,7 +504,7 @@ namespace Resto.Front.Api.PelraBex
                                 Product_Amount = item.Amount
                             };
                         }).ToArray(),
-                        ProductsListNotPrinted = item.Items.Select(item => item as IOrderCookingItem).Select(item =>
+                        ProductsListNotPrinted = item.Items.Select(item => item as IOrderCookingItem).Where(item => item.PrintTime == null).Select(item =>
                         {
                             return new ProductListNotPrinted
                             {

@@ -45,6 +45,11 @@ namespace Resto.Front.Api.PelraBex
                 // The message is parsed into dynamic JSON tokens, so the member names below are
                 // resolved at run time against the message fields.
                 dynamic js = JsonConvert.DeserializeObject(text);
+                // A notice that is only a JSON string, such as the uptime one, carries nothing more.
+                if (!(js is JObject))
+                {
+                    return;
+                }
                 bool flag3 = js.desktops != null;
                 if (flag3)
                 {
@@ -148,7 +153,7 @@ namespace Resto.Front.Api.PelraBex
                             {
                                 action = "create_reservation",
                                 reservation_id = js.reservation.id,
-                                table_id = table_id.Where((ITable i) => i.Number.ToString() == table_number).FirstOrDefault().Id
+                                table_id = table_id.Where((ITable i) => i.Number.ToString() == table_number).FirstOrDefault()?.Id
                             };
                             SendToServer(sendObject2);
                         }
@@ -159,7 +164,7 @@ namespace Resto.Front.Api.PelraBex
                             {
                                 action = "create_delivery_time_reservation",
                                 reservation_id = js.reservation.id,
-                                table_id = table_id.Where((ITable i) => i.Number.ToString() == table_number).FirstOrDefault().Id,
+                                table_id = table_id.Where((ITable i) => i.Number.ToString() == table_number).FirstOrDefault()?.Id,
                                 delivery_time = JsonConvert.SerializeObject(js.reservation.delivery.time)
                             };
                             SendToServer(sendObject3);
@@ -302,7 +307,7 @@ namespace Resto.Front.Api.PelraBex
                                                     }).ToArray();
                                         }).Invoke(),
                                         status = data.order.status.ToString(),
-                                        payTime = data.order.status.ToString()
+                                        payTime = data.order.payment.completed_at?.ToString()
                                     }
                                 });
                                 // Only shop orders, or other orders already in status

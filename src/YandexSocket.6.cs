@@ -622,7 +622,7 @@ namespace Resto.Front.Api.PelraBex
                                                     table_uuid = x.Table?.Id,
                                                     table_number = x.Table?.Number,
                                                     reserve_uuid = x.Reserve?.Id,
-                                                    reserve_type = x.Order?.ReserveId != null ? (ReservationType)(x.Reserve.IsBanquet ? 1 : 0) : null as ReservationType?,
+                                                    reserve_type = x.Reserve != null ? (ReservationType)(x.Reserve.IsBanquet ? 1 : 0) : null as ReservationType?,
                                                     start_time = x.Reserve?.EstimatedStartTime.FormatIsoDateTimeWithOffset(PelraBex.offset),
                                                     start_date = x.Reserve?.EstimatedStartTime.ToString("yyyy-MM-dd"),
                                                     start_time_new = x.Reserve?.EstimatedStartTime.FormatIsoTimeWithOffset(PelraBex.offset),
@@ -642,8 +642,8 @@ namespace Resto.Front.Api.PelraBex
                                                                 payment_code = p.OrganizationDetailsInfo?.Code
                                                             })
                                                             .ToArray() : null,
-                                                    guest_name = x.Order?.Waiter?.Id,
-                                                    guest_phone = x.Order?.Waiter?.Name,
+                                                    guest_name = x.Reserve?.Client?.Name,
+                                                    guest_phone = x.Reserve?.Client?.Phone,
                                                     order_sum = x.Order?.FullSum ?? 0,
                                                     order_sum_after_discounts = x.Order?.ResultSum ?? 0,
                                                     order_service_charge_amount = (x.Order?.FullSum ?? 0) - (x.Order?.ResultSum ?? 0),
@@ -714,7 +714,7 @@ namespace Resto.Front.Api.PelraBex
                                             data = new
                                             {
                                                 reserve_uuid = reserve.Id,
-                                                daytime = DateTimeOffset.Now,
+                                                daytime = new DateTimeOffset(reserve.EstimatedStartTime),
                                                 type = (ReservationType)(reserve.IsBanquet ? 1 : 0),
                                                 table_uuids = reserve.Tables.Select(t => t.Id).ToArray(),
                                                 guests_count = reserve.GuestsCount,

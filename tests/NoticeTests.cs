@@ -49,6 +49,7 @@ namespace PelraBex.Tests
             var now = Answer(string.Format(reserve, "new", "null"));
             Assert.Equal("create_reservation", (string)now["action"]);
             Assert.Equal(table1.Id, (Guid)now["table_id"]);
+            Assert.Equal(JTokenType.Null, Answer(string.Format(reserve, "new", "null").Replace("[\"1\"]", "[\"99\"]"))["table_id"].Type);
 
             var later = Answer(string.Format(reserve, "new", "\"2026-12-31T20:00:00\""));
             Assert.Equal("create_delivery_time_reservation", (string)later["action"]);

@@ -47,8 +47,9 @@ namespace PelraBex.Tests
         {
             var table = host.Sections[0].Tables[0];
             var product = host.Products[0];
-            var order = new HostOrder { Number = 7, Tables = new[] { table }, Waiter = host.Users[0], Items = new[] { new OrderProductItem { Product = product, Amount = 2 } } };
-            var reserve = new Reserve { Order = order, GuestsCount = 5, EstimatedStartTime = new DateTime(2026, 12, 31, 19, 0, 0), Comment = "Юбилей", Client = new Client { Name = "Анна" } };
+            var modifier = new OrderModifierItem { Product = host.Products[1], Amount = 3 };
+            var order = new HostOrder { Number = 7, Tables = new[] { table }, Items = new[] { new OrderProductItem { Product = product, Amount = 2, AssignedModifiers = new[] { modifier } } } };
+            var reserve = new Reserve { Order = order, GuestsCount = 5, Duration = TimeSpan.FromMinutes(90), EstimatedStartTime = new DateTime(2026, 12, 31, 19, 0, 0), Comment = "Юбилей", Client = new Client { Name = "Анна" } };
             order.ReserveId = reserve.Id;
             host.Orders.Add(order);
             host.Reserves.Add(reserve);
@@ -62,10 +63,13 @@ namespace PelraBex.Tests
             Assert.Equal("2026-12-31", (string)data["reservation_date"]);
             Assert.Equal("19:00:00", (string)data["reservation_time"]);
             Assert.Equal(5, (int)data["total_guests"]);
+            Assert.Equal(90, (int)data["duration_min"]);
             Assert.Equal("Анна", (string)data["client"]["name"]);
             var item = data["order_items"][0]["items"].Single();
             Assert.Equal("101", (string)item["item_number"]);
             Assert.Equal(2m, (decimal)item["quantity"]);
+            Assert.Equal("201", (string)item["modifiers"].Single()["item_number"]);
+            Assert.Equal(3m, (decimal)item["modifiers"].Single()["quantity"]);
         }
     }
 }

@@ -238,9 +238,11 @@ namespace PelraBex.Tests
             Assert.Equal(4, Rows(new { fiscale = true }));
             Assert.Equal(2, Rows(new { reserve = false }));
             Assert.Equal(4, Rows(new { status_code = new[] { "Late", "Canceled" } }));
+            var anna = link.Ask("2.0", "get_tables_status", filters: new { table_id_list = new[] { table1.Id } })["body"]["body"][0]["tables"].Single(t => (string)t["guest_name"] == "Анна");
+            Assert.Equal((int)ReservationType.Normal, (int?)anna["reserve_type"]);
         }
 
-        object Reservation(ITable table, DateTime start, object orders = null) => new
+        object Reservation(ITable table, DateTime start, object orders = null, int duration = 120) => new
         {
             table_id_list = new[] { table.Id },
             type = 0,
@@ -248,7 +250,7 @@ namespace PelraBex.Tests
             time = start.TimeOfDay.ToString(),
             server_time = DateTime.Now,
             guest_count = 4,
-            duration = 120,
+            duration,
             comment = "У окна",
             client = new { name = "Анна", phone = "+79990000000", consent_pd = true },
             orders
@@ -259,9 +261,14 @@ namespace PelraBex.Tests
         {
             var start = DateTime.Today.AddDays(1).AddHours(18);
 
-            var reserve = link.Ask("2.0", "create_reservation", data: Reservation(table1, start))["body"];
+            var reserve = link.Ask("2.0", "create_reservation", data: Reservation(table1, start, duration: 180))["body"];
             Assert.Equal("success", (string)reserve["status"]);
+            var plain = host.Reserves.Single();
+            Assert.Equal(4, plain.GuestsCount);
+            Assert.Equal(TimeSpan.FromMinutes(180), plain.Duration);
             Assert.Contains("Невозможно создать", (string)link.Ask("2.0", "create_reservation", data: Reservation(table1, start.AddHours(1)))["body"]["headers"]["Error"]["Message"]);
+            Assert.Contains("Невозможно создать", (string)link.Ask("2.0", "create_reservation", data: Reservation(table1, start.AddHours(-1), duration: 240))["body"]["headers"]["Error"]["Message"]);
+            Assert.Equal("success", (string)link.Ask("2.0", "create_reservation", data: Reservation(table1, start.AddHours(-2)))["body"]["status"]);
             Assert.Contains("comment", (string)link.Ask("2.0", "create_reservation", data: new { table_id_list = new[] { table1.Id } })["body"]["headers"]["Error"]["Message"]);
 
             var banquet = link.Ask("2.0", "create_reservation", data: Reservation(host.Sections[0].Tables[1], start, new[] { new { items = new[] { new { number = "101", quantity = 2 } } } }))["body"];
@@ -270,7 +277,7 @@ namespace PelraBex.Tests
             var created = host.Reserves.Single(r => r.IsBanquet);
             Assert.Equal(700m, created.Order.ResultSum);
             Assert.Equal(4, created.GuestsCount);
-            Assert.True(host.Reserves.Single(r => !r.IsBanquet).Client.ReceivesPromotionalNotifications);
+            Assert.True(plain.Client.ReceivesPromotionalNotifications);
         }
 
         [Fact]
@@ -291,6 +298,7 @@ namespace PelraBex.Tests
             });
 
             Assert.Equal("success", (string)reply["body"]["status"]);
+            Assert.Equal(start, (DateTime)reply["body"]["data"]["daytime"]);
             Assert.Equal(6, banquet.GuestsCount);
             Assert.Equal(TimeSpan.FromMinutes(90), banquet.Duration);
             Assert.Equal("Торт", banquet.Comment);

@@ -45,6 +45,7 @@ namespace PelraBex.Tests
             var hall = Sent("guests.get.reservations.request")["reservations"].Single();
             Assert.Equal("Зал", (string)hall["section_name"]);
             Assert.Equal(new[] { "Анна" }, hall["tables"].Where(t => t["reserve_id"].Type != JTokenType.Null).Select(t => (string)t["guests"][0]["client_name"]));
+            Assert.Equal((int)ReservationType.Normal, (int?)hall["tables"].Single(t => t["reserve_id"].Type != JTokenType.Null)["reserve_type"]);
             Assert.Equal(order.Id, (Guid)hall["tables"].Single(t => t["hasorder"].Type != JTokenType.Null)["hasorder"]);
         }
 
@@ -117,7 +118,7 @@ namespace PelraBex.Tests
             var printed = new OrderProductItem { Product = host.Products[0], Amount = 2, Sifr = "944000-12", PrintTime = DateTime.Now };
             var other = new OrderProductItem { Product = host.Products[1], Amount = 3, Sifr = "94400" };
             var prepay = new PaymentItem { Type = host.PaymentTypes[0], Sum = 100.12345m, IsPrepay = true, OrganizationDetailsInfo = new OrganizationDetailsInfo { Code = "SBP" } };
-            var full = new HostOrder { Items = new[] { printed, other }, Waiter = host.Users[0], WasPrepaid = true, Payments = new[] { prepay, new PaymentItem { Sum = 50, IsPrepay = true } } };
+            var full = new HostOrder { Items = new IOrderRootItem[] { printed, other, new OrderCompoundItem() }, Waiter = host.Users[0], WasPrepaid = true, Payments = new[] { prepay, new PaymentItem { Sum = 50, IsPrepay = true } } };
 
             var yandex = YandexSocket.ConvertToYandexOrder(full, ItemId: null);
             var one = YandexSocket.ConvertToYandexOrder(full, other.Id);
@@ -127,7 +128,9 @@ namespace PelraBex.Tests
             Assert.Equal(2m, yandex.items_count);
             Assert.Equal("SBP", yandex.prepayments.Single().paymentType);
             Assert.Equal(150.123m, yandex.prepayments.Single().sum);
-            Assert.Equal(2, yandex.orderList.Length);
+            Assert.Equal(3, yandex.orderList.Length);
+            Assert.Equal(new[] { 1, 0 }, yandex.orders.Select(o => o.order.ProductsListPrinted.Length));
+            Assert.Equal(new[] { 0, 1 }, yandex.orders.Select(o => o.order.ProductsListNotPrinted.Length));
             Assert.Equal(other.Id, one.orderList.Single().itemId);
         }
     }

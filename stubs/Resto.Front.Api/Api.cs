@@ -107,11 +107,6 @@ namespace Resto.Front.Api
         void DeleteExternalPaymentItem(IPaymentItem item, IOrder order, ICredentials credentials);
         void ChangePaymentItemSum(decimal sum, decimal minSum, decimal maxSum, IPaymentItem item, IOrder order, ICredentials credentials);
     }
-
-    public static class OperationArgumentExtensions
-    {
-        public static IEnumerable<ISimpleModifier> GetSimpleModifiers(this IProduct product) => product.SimpleModifiers;
-    }
 }
 
 namespace Resto.Front.Api.Attributes

@@ -177,13 +177,6 @@ namespace Resto.Front.Api.Data.Assortment
         bool IsActive { get; }
         decimal Price { get; }
         IPointOfSale PointOfSale { get; }
-        IReadOnlyList<ISimpleModifier> SimpleModifiers { get; }
-    }
-
-    public interface ISimpleModifier
-    {
-        IProduct Product { get; }
-        int DefaultAmount { get; }
     }
 
     public interface IHierarchicalMenu
@@ -200,13 +193,6 @@ namespace Resto.Front.Api.Data.Assortment
         public bool IsActive { get; set; } = true;
         public decimal Price { get; set; }
         public IPointOfSale PointOfSale { get; set; }
-        public IReadOnlyList<ISimpleModifier> SimpleModifiers { get; set; } = new List<ISimpleModifier>();
-    }
-
-    public class SimpleModifier : ISimpleModifier
-    {
-        public IProduct Product { get; set; }
-        public int DefaultAmount { get; set; }
     }
 
     public class HierarchicalMenu : IHierarchicalMenu
