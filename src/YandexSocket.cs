@@ -68,12 +68,13 @@ namespace Resto.Front.Api.PelraBex
             PluginContext.Log.Info("Init start");
 
             // The setting picks one of two transports; ws stays null when the native one is used,
-            // so anything reaching ws (including HandleMessageAsync close calls) assumes the
-            // managed path.
+            // so the sends and the closes of HandleMessageAsync pick the socket by the same
+            // setting.
             if (Properties.Settings.Default.use_native_websocket)
             {
                 try
                 {
+                    ws_native?.Dispose();
                     ws_native = new System.Net.WebSockets.ClientWebSocket();
 
                     ws_native.Options.SetRequestHeader("Authorization", token);
@@ -122,6 +123,7 @@ namespace Resto.Front.Api.PelraBex
             {
                 try
                 {
+                    ws?.Dispose();
                     ws = new System.Net.WebSockets.Managed.ClientWebSocket();
 
                     ws.Options.SetRequestHeader("Authorization", token);
@@ -199,9 +201,13 @@ namespace Resto.Front.Api.PelraBex
                     ws = null;
                 }
 
-                // The native socket is closed without a state check; a throw here skips
-                // source.Cancel and lands in the outer catch.
-                ws_native?.CloseAsync(WebSocketCloseStatus.Empty, "", source.Token).LogExceptions();
+                // The native socket is closed with the same state check, so a socket that never
+                // opened does not skip source.Cancel.
+                if (ws_native?.State == WebSocketState.Open || ws_native?.State == WebSocketState.CloseReceived)
+                {
+                    ws_native.CloseAsync(WebSocketCloseStatus.Empty, "", source.Token).LogExceptions();
+                }
+                ws_native?.Dispose();
 
                 // Cancelling last lets the close calls above be sent with a token that is still
                 // live.
@@ -237,7 +243,8 @@ namespace Resto.Front.Api.PelraBex
                 }
                 catch
                 {
-
+                    // A used socket refuses ConnectAsync at once; the wait keeps the loop slow.
+                    Thread.Sleep(30 * 1000);
                 }
             }
         }
@@ -260,7 +267,7 @@ namespace Resto.Front.Api.PelraBex
                 }
                 catch
                 {
-
+                    Thread.Sleep(30 * 1000);
                 }
             }
         }
@@ -442,6 +449,17 @@ namespace Resto.Front.Api.PelraBex
         }
 
 
+        /// <summary>
+        /// Closes whichever socket the use_native_websocket setting selects, as SendText sends on
+        /// it.
+        /// </summary>
+        private Task CloseAsync(string description)
+        {
+            return Properties.Settings.Default.use_native_websocket
+                ? ws_native.CloseAsync(WebSocketCloseStatus.InternalServerError, description, source.Token)
+                : ws.CloseAsync(WebSocketCloseStatus.InternalServerError, description, source.Token);
+        }
+
         static string Decode(Decoder decoder, ArraySegment<byte> buffer, int count)
         {
             char[] chars = new char[decoder.GetCharCount(buffer.Array, buffer.Offset, count)];
@@ -481,9 +499,9 @@ namespace Resto.Front.Api.PelraBex
             {
                 CreatePos pos_data = JsonConvert.DeserializeObject<CreatePos>(((JToken)message.data).ToString(), settings);
 
-                // A failed CreatePos closes the managed socket; last_version is still taken from
-                // the payload afterwards.
-                if (!Menu.worker.CreatePos(pos_data)) await ws.CloseAsync(WebSocketCloseStatus.InternalServerError, "Initialization error", source.Token);
+                // A failed CreatePos closes the socket; last_version is still taken from the payload
+                // afterwards.
+                if (!Menu.worker.CreatePos(pos_data)) await CloseAsync("Initialization error");
 
                 last_version = pos_data.version;
             }
@@ -510,7 +528,7 @@ namespace Resto.Front.Api.PelraBex
                     if (!last_version.Equals(menu_data.version))
                     {
                         PluginContext.Log.Error("UpdateMenuItems" + " " + last_version);
-                        await ws.CloseAsync(WebSocketCloseStatus.InternalServerError, "Version error", source.Token);
+                        await CloseAsync("Version error");
 
                         return;
                     }
@@ -519,15 +537,14 @@ namespace Resto.Front.Api.PelraBex
                 {
                     if (!last_version.Equals("2.0"))
                     {
-                        await ws.CloseAsync(WebSocketCloseStatus.InternalServerError, "Version error", source.Token);
+                        await CloseAsync("Version error");
 
                         return;
                     }
                 }
 
-                // With a null version this sets last_version to null, and the next UpdateMenuItems
-                // then throws inside last_version.Equals.
-                last_version = menu_data.version;
+                // With no version the last one is kept.
+                last_version = menu_data.version ?? last_version;
 
                 Menu.worker.SetMenuItems(menu_data);
             }
@@ -611,7 +628,7 @@ namespace Resto.Front.Api.PelraBex
                 PluginContext.Log.Info("Reserve request:" + request.reserve.ToString());
                 // Every Reservation message ends by closing the socket with "Reserve not found";
                 // no reservation is created here.
-                await ws.CloseAsync(WebSocketCloseStatus.InternalServerError, "Reserve not found", source.Token);
+                await CloseAsync("Reserve not found");
 
 
 
@@ -791,7 +808,7 @@ namespace Resto.Front.Api.PelraBex
                             {
                                 if (item.Quantity > 0)
                                 {
-                                    var orderModifier = product.AssignedModifiers.FirstOrDefault(x => x.Id == new Guid(mod.Id));
+                                    var orderModifier = product.AssignedModifiers.FirstOrDefault(x => x.Product.Id == new Guid(mod.Id));
                                     // Modifier amounts are set to the item quantity, not to
                                     // mod.Quantity.
                                     session.ChangeOrderModifierItemAmount(item.Quantity, order, product, orderModifier);
@@ -815,7 +832,9 @@ namespace Resto.Front.Api.PelraBex
                     else
                     {
                         var product = order.Items.OfType<IOrderProductItem>().FirstOrDefault(x => x.Product.Number == item.Number);
-                        session.DeleteOrderItem(order, product);
+                        // A line that is not in the order is already deleted.
+                        if (product != null)
+                            session.DeleteOrderItem(order, product);
                     }
                 }
                 // Submitting only when there are changes avoids an empty submit when every item

@@ -36,12 +36,21 @@ namespace PelraBex.Tests
             Assert.Equal("Initialization error", service.WaitFor("CLOSED"));
         }
 
-        [Fact]
-        public void UpdateMenuItems_with_another_version_than_the_last_one_closes_the_link()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void UpdateMenuItems_without_a_version_are_applied_and_with_another_version_than_the_last_one_close_the_link(bool native)
         {
-            service.Send("{\"type\":\"UpdateMenuItems\",\"data\":{\"version\":\"1.5\",\"items\":[]}}");
+            using (var other = new ServiceStandIn("222222"))
+            using (other.Link("222222", native))
+            {
+                other.Send("{\"type\":\"UpdateMenuItems\",\"data\":{\"items\":[{\"number\":\"301\"}]}}");
+                other.Send("{\"type\":\"UpdateMenuItems\",\"data\":{\"items\":[{\"number\":\"302\"}]}}");
+                Wait.Until(() => Menu.worker.Items.ContainsKey("302"));
 
-            Assert.Equal("Version error", service.WaitFor("CLOSED"));
+                other.Send("{\"type\":\"UpdateMenuItems\",\"data\":{\"version\":\"1.5\",\"items\":[]}}");
+                Assert.Equal("Version error", other.WaitFor("CLOSED"));
+            }
         }
 
         [Fact]

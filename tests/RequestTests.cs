@@ -284,7 +284,8 @@ namespace PelraBex.Tests
         public void V2_update_reservation_changes_a_banquet_and_refuses_turning_it_into_a_reserve()
         {
             var start = DateTime.Today.AddDays(1).AddHours(18);
-            link.Ask("2.0", "create_reservation", data: Reservation(table1, start, new[] { new { items = new[] { new { number = "101", quantity = 1 } } } }));
+            var modifier = new[] { new { id = host.Products[1].Id.ToString(), quantity = 1 } };
+            link.Ask("2.0", "create_reservation", data: Reservation(table1, start, new[] { new { items = new[] { new { number = "101", quantity = 1, modificators = modifier } } } }));
             var banquet = host.Reserves.Single();
 
             Assert.Equal(500, Code(link.Ask("2.0", "update_reservation", data: new { reserve_uuid = banquet.Id, type = 0 })));
@@ -294,7 +295,7 @@ namespace PelraBex.Tests
                 guest_count = 6,
                 duration = 90,
                 comment = "Торт",
-                orders = new[] { new { items = new object[] { new { number = "101", quantity = 1.5m }, new { number = "201", quantity = 1m } } } }
+                orders = new[] { new { items = new object[] { new { number = "101", quantity = 1.5m, modificators = modifier }, new { number = "201", quantity = 1m } } } }
             });
 
             Assert.Equal("success", (string)reply["body"]["status"]);
@@ -302,8 +303,10 @@ namespace PelraBex.Tests
             Assert.Equal(6, banquet.GuestsCount);
             Assert.Equal(TimeSpan.FromMinutes(90), banquet.Duration);
             Assert.Equal("Торт", banquet.Comment);
-            Assert.Equal(1.5m, banquet.Order.Items.OfType<IOrderProductItem>().Single(i => i.Product.Number == "101").Amount);
-            Assert.Equal(1.5m * 350m + 150m, banquet.Order.ResultSum);
+            var dish = banquet.Order.Items.OfType<IOrderProductItem>().Single(i => i.Product.Number == "101");
+            Assert.Equal(1.5m, dish.Amount);
+            Assert.Equal(1.5m, dish.AssignedModifiers.Single().Amount);
+            Assert.Equal(1.5m * 350m + 1.5m * 150m + 150m, banquet.Order.ResultSum);
         }
 
         [Fact]
