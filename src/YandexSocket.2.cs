@@ -421,7 +421,7 @@ namespace Resto.Front.Api.PelraBex
                     type = data.Type,
                     table_id_list = data.TablesIds, // Столы резерва
                     guests_count = newReserve.GuestsCount, // Кол-во гостей
-                    duration_minutes = newReserve.Duration, // Длинна резервирования
+                    duration_minutes = newReserve.Duration.TotalMinutes, // Длинна резервирования
                     comment = newReserve.Comment,
                     client = new
                     {

@@ -570,10 +570,10 @@ namespace Resto.Front.Api.PelraBex
             o.resultSum = order.ResultSum.RoundOff(3);
             // Unpaid is FullSum minus ResultSum. Example: 1000 and 850 give 150.
             o.unpaid = (order.FullSum - order.ResultSum).RoundOff(3);
-            // Waiter is converted without a null check, so the order must have a waiter.
+            // An order without a waiter sends a null waiter.
             o.waiters = new[]
             {
-                order.Waiter.ToAssistInfo()
+                order.Waiter?.ToAssistInfo()
             };
 
             try

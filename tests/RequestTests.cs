@@ -263,6 +263,7 @@ namespace PelraBex.Tests
 
             var reserve = link.Ask("2.0", "create_reservation", data: Reservation(table1, start, duration: 180))["body"];
             Assert.Equal("success", (string)reserve["status"]);
+            Assert.Equal(180, (int)reserve["data"]["duration_minutes"]);
             var plain = host.Reserves.Single();
             Assert.Equal(4, plain.GuestsCount);
             Assert.Equal(TimeSpan.FromMinutes(180), plain.Duration);

@@ -118,7 +118,7 @@ namespace PelraBex.Tests
             var printed = new OrderProductItem { Product = host.Products[0], Amount = 2, Sifr = "944000-12", PrintTime = DateTime.Now };
             var other = new OrderProductItem { Product = host.Products[1], Amount = 3, Sifr = "94400" };
             var prepay = new PaymentItem { Type = host.PaymentTypes[0], Sum = 100.12345m, IsPrepay = true, OrganizationDetailsInfo = new OrganizationDetailsInfo { Code = "SBP" } };
-            var full = new HostOrder { Items = new IOrderRootItem[] { printed, other, new OrderCompoundItem() }, Waiter = host.Users[0], WasPrepaid = true, Payments = new[] { prepay, new PaymentItem { Sum = 50, IsPrepay = true } } };
+            var full = new HostOrder { Items = new IOrderRootItem[] { printed, other, new OrderCompoundItem() }, WasPrepaid = true, Payments = new[] { prepay, new PaymentItem { Sum = 50, IsPrepay = true } } };
 
             var yandex = YandexSocket.ConvertToYandexOrder(full, ItemId: null);
             var one = YandexSocket.ConvertToYandexOrder(full, other.Id);
