@@ -5,7 +5,7 @@ using Resto.Front.Api.Data.Payments;
 
 namespace Resto.Front.Api.PelraBex
 {
-    /// <summary>The host's data as the YandexSocket.4.cs senders read it (PelraBex.api).</summary>
+    /// <summary>The host's data as the YandexSocket.Senders.cs senders read it (PelraBex.api).</summary>
     public class FrontApi
     {
         public PaymentsApi Payments { get; } = new PaymentsApi();

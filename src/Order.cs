@@ -8,7 +8,7 @@ namespace Resto.Front.Api.PelraBex
 
     /// <summary>
     /// An order as the service sees it. The lower-case snake fields are the 1.0/2.0 reply shape
-    /// (YandexSocket.3.cs); the others are the shape the YandexSocket.4.cs senders fill.
+    /// (YandexSocket.OrderConversion.cs); the others are the shape the YandexSocket.Senders.cs senders fill.
     /// </summary>
     public class Order
     {

@@ -10,7 +10,7 @@ namespace Resto.Front.Api.PelraBex
 {
     /// <summary>
     /// The static part handles the service's order messages; an instance hands the host's orders
-    /// and halls to the YandexSocket.4.cs senders.
+    /// and halls to the YandexSocket.Senders.cs senders.
     /// </summary>
     public class Orders
     {

@@ -324,5 +324,52 @@ namespace Resto.Front.Api.PelraBex
                 }
             }
         }
+
+        public List<YandexEdaDishOrder> ListOrderProcess { get; } = new List<YandexEdaDishOrder>();
+        public List<YandexDishOrderField> ListActual { get; } = new List<YandexDishOrderField>();
+
+        /// <summary>
+        /// Creates the service's delivery or pickup order in the host: on the table whose number is
+        /// the source name, or for a shop order on a free table of the section "Доставка", with the
+        /// cart's items matched to active products by vendor code and the customer as guest.
+        /// </summary>
+        void OnCreateOrder(JObject data)
+        {
+            JToken order = data["order"];
+            JToken customer = order["points"].Last;
+            IEnumerable<ITable> tables = PluginContext.Operations.GetRestaurantSections().SelectMany(s => s.Tables);
+            ITable table = (string)order["source"]["type"] == "shop"
+                ? tables.FirstOrDefault(t => t.RestaurantSection.Name == "Доставка" && !PluginContext.Operations.GetOrders().Any(o => (o.Status == OrderStatus.New || o.Status == OrderStatus.Bill) && o.Tables.Contains(t)))
+                : tables.FirstOrDefault(t => t.Number.ToString() == (string)order["source"]["name"]);
+            if (table == null)
+            {
+                CreateOrderError("Свободных столов в секции <b>Доставка</b> не найдено, <b>добавьте столы в секцию</b>");
+                return;
+            }
+
+            var session = PluginContext.Operations.CreateEditSession();
+            var newOrder = session.CreateOrder(new[] { table });
+            var guest = session.AddOrderGuest($"{customer["contact"]?["first_name"]} {customer["contact"]?["last_name"]}".Trim(), newOrder);
+            foreach (JToken item in order["cart"]["items"])
+            {
+                var product = Menu.worker.ActiveProduct((string)item["vendor_code"]);
+                if (product == null)
+                {
+                    CreateOrderError($"Товар <b>{item["name"]}</b> ({item["vendor_code"]}) не найден в меню");
+                    return;
+                }
+                session.AddOrderProductItem((decimal)item["quantity"], product, newOrder, guest);
+            }
+            session.ChangeOrderComment((string)customer["comment"], newOrder);
+            var created = PluginContext.Operations.SubmitChanges(session, GetCredentials()).Get(newOrder);
+            PluginContext.Log.Info($"Создан заказ {created.Number} для заказа Яндекс.Еды {order["id"]}");
+        }
+
+        /// <summary>Shows the text to the cashier as an error and logs it.</summary>
+        public static void CreateOrderError(string text)
+        {
+            PluginContext.Operations.AddErrorMessage(text, "YandexEda");
+            PluginContext.Log.Error(text);
+        }
     }
 }
