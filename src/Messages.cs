@@ -103,7 +103,7 @@ namespace Resto.Front.Api.PelraBex
         public ulong ExternalOrderId { get; set; }
     }
 
-    /// <summary>A request of the 1.0/2.0 protocol, answered by Handle_Message.</summary>
+    /// <summary>A request of the 1.0/2.0 protocol, answered by HandleRequestAsync.</summary>
     public class Request
     {
         public string message_uuid { get; set; }

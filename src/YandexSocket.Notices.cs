@@ -24,7 +24,7 @@ namespace Resto.Front.Api.PelraBex
         /// (type cash). Any other type is treated as a delivery or pickup order. Null or empty text
         /// is ignored.
         /// </summary>
-        private async Task ShowReceivedMessage(string text)
+        private async Task HandleNoticeAsync(string text)
         {
             bool flag = string.IsNullOrEmpty(text);
             if (flag)

@@ -26,7 +26,7 @@ namespace Resto.Front.Api.PelraBex
 {
     public partial class YandexSocket : IDisposable
     {
-        public async Task Handle_Message(string text)
+        public async Task HandleRequestAsync(string text)
         {
             try
             {

@@ -484,12 +484,12 @@ namespace Resto.Front.Api.PelraBex
             JObject json = JToken.Parse(text) as JObject;
             if (json?["headers"] != null)
             {
-                await Handle_Message(text);
+                await HandleRequestAsync(text);
                 return;
             }
             if (json?["data"] == null)
             {
-                await ShowReceivedMessage(text);
+                await HandleNoticeAsync(text);
                 return;
             }
 

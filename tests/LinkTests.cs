@@ -45,7 +45,7 @@ namespace PelraBex.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void A_request_reaches_Handle_Message_and_its_reply_carries_the_message_uuid(bool native)
+        public void A_request_reaches_HandleRequestAsync_and_its_reply_carries_the_message_uuid(bool native)
         {
             socket = service.Link("111111", native);
 

@@ -9,7 +9,7 @@ namespace Resto.Front.Api.PelraBex.domain
         public static object[] TablesAndSectionsCollection { get; set; } = new object[0];
     }
 
-    /// <summary>A delivery or pickup order of the service, as ShowReceivedMessage records it.</summary>
+    /// <summary>A delivery or pickup order of the service, as HandleNoticeAsync records it.</summary>
     public class YandexEdaDishOrder
     {
         public dynamic id { get; set; }
