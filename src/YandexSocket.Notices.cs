@@ -26,15 +26,13 @@ namespace Resto.Front.Api.PelraBex
         /// </summary>
         private async Task HandleNoticeAsync(string text)
         {
-            bool flag = string.IsNullOrEmpty(text);
-            if (flag)
+            if (string.IsNullOrEmpty(text))
             {
                 return;
             }
             else
             {
-                bool flag2 = text.Contains("uptime");
-                if (flag2)
+                if (text.Contains("uptime"))
                 {
                     // Keeps the text after "uptime - " with double quotes removed. For the message
                     // "uptime - 3h" (quotes included) the stored value is 3h. The same text is
@@ -50,8 +48,7 @@ namespace Resto.Front.Api.PelraBex
                 {
                     return;
                 }
-                bool flag3 = js.desktops != null;
-                if (flag3)
+                if (js.desktops != null)
                 {
                     // The layout is rebuilt only when a message carries desktops; other messages
                     // reuse the last exported collection. Sections without a schema are still
@@ -102,19 +99,16 @@ namespace Resto.Front.Api.PelraBex
                     }).ToArray();
                 }
                 // An empty layout is only logged; the message is still handled.
-                bool flag4 = Instances.TablesAndSectionsCollection.Length == 0;
-                if (flag4)
+                if (Instances.TablesAndSectionsCollection.Length == 0)
                 {
                     PluginContext.Log.Info("Схема зала не заполнена");
                 }
-                bool flag5 = js.type == "reserve";
-                if (flag5)
+                if (js.type == "reserve")
                 {
                     // Only the first table name is used, and it is matched against table numbers
                     // as text.
                     string table_number = js.reservation.details.table_names[0];
-                    bool flag6 = js.reservation.status == "cancelled";
-                    if (flag6)
+                    if (js.reservation.status == "cancelled")
                     {
                         // The cancelled reservation is taken to be the most recently opened
                         // NotConfirmed order on that table. If none matches, cancel_reservation is
@@ -122,82 +116,74 @@ namespace Resto.Front.Api.PelraBex
                         IOrder orderOfReservation = (from a in PluginContext.Operations.GetOrders(true, false)
                                                      where a.Tables.FirstOrDefault((ITable b) => b.Number.ToString() == table_number) != null
                                                      select a).Where((IOrder p) => p.Status == OrderStatus.NotConfirmed).OrderByDescending((IOrder r) => r.OpenTime).FirstOrDefault();
-                        object sendObject = new
+                        SendToServer(new
                         {
                             action = "cancel_reservation",
-                            reservation_id = ((orderOfReservation != null) ? new Guid?(orderOfReservation.Id) : null)
-                        };
-                        SendToServer(sendObject);
+                            reservation_id = orderOfReservation?.Id
+                        });
                     }
                     else
                     {
                         // Tables from all sections are searched together, so equal numbers in
                         // different sections are not told apart.
-                        ITable[] table_id = (from o in PluginContext.Operations.GetRestaurantSections()
-                                             from b in o.Tables
-                                             select b).ToArray();
+                        ITable[] tables = (from o in PluginContext.Operations.GetRestaurantSections()
+                                           from b in o.Tables
+                                           select b).ToArray();
                         // This check only logs; it does not stop the branch.
-                        bool flag7 = table_id.Where((ITable i) => i.Number.ToString() == table_number).FirstOrDefault() == null;
-                        if (flag7)
+                        if (tables.Where((ITable i) => i.Number.ToString() == table_number).FirstOrDefault() == null)
                         {
                             PluginContext.Log.Info($"Стола под номером {table_number} нет на схеме");
                         }
                         // A null delivery time means an immediate reservation. Otherwise the time
                         // is sent under a separate action as its JSON-serialized form.
-                        bool flag8 = js.reservation.delivery.time.Type == JTokenType.Null;
                         DateTime deliveryTime;
-                        if (flag8)
+                        if (js.reservation.delivery.time.Type == JTokenType.Null)
                         {
                             deliveryTime = DateTime.Now;
-                            object sendObject2 = new
+                            SendToServer(new
                             {
                                 action = "create_reservation",
                                 reservation_id = js.reservation.id,
-                                table_id = table_id.Where((ITable i) => i.Number.ToString() == table_number).FirstOrDefault()?.Id
-                            };
-                            SendToServer(sendObject2);
+                                table_id = tables.Where((ITable i) => i.Number.ToString() == table_number).FirstOrDefault()?.Id
+                            });
                         }
                         else
                         {
                             deliveryTime = Convert.ToDateTime(js.reservation.delivery.time);
-                            object sendObject3 = new
+                            SendToServer(new
                             {
                                 action = "create_delivery_time_reservation",
                                 reservation_id = js.reservation.id,
-                                table_id = table_id.Where((ITable i) => i.Number.ToString() == table_number).FirstOrDefault()?.Id,
+                                table_id = tables.Where((ITable i) => i.Number.ToString() == table_number).FirstOrDefault()?.Id,
                                 delivery_time = JsonConvert.SerializeObject(js.reservation.delivery.time)
-                            };
-                            SendToServer(sendObject3);
+                            });
                         }
                     }
                 }
                 else
                 {
-                    bool flag9 = js.type == "cash";
-                    if (flag9)
+                    if (js.type == "cash")
                     {
                         // Unlike the reserve branch, the first table name is compared here with
                         // the table Id as text, not with its number. The service must send a table
                         // id in table_names for a match.
                         string table_id = js.reservation.details.table_names[0];
                         PluginContext.Operations.AddMessageToLog("yandex: принялі наліфан");
-                        IOrder orderOfReservation2 = (from a in PluginContext.Operations.GetOrders(true, false)
-                                                      where a.Tables.FirstOrDefault((ITable b) => b.Id.ToString() == table_id) != null
-                                                      select a).Where((IOrder p) => p.Status == OrderStatus.NotConfirmed).OrderByDescending((IOrder r) => r.OpenTime).FirstOrDefault();
-                        PluginContext.Operations.AddMessageToLog(string.Format("yandex: найшли {0}", (orderOfReservation2 != null) ? new Guid?(orderOfReservation2.Id) : null));
-                        Guid? reservation_id = (orderOfReservation2 != null) ? new Guid?(orderOfReservation2.Id) : null;
+                        IOrder orderOfReservation = (from a in PluginContext.Operations.GetOrders(true, false)
+                                                     where a.Tables.FirstOrDefault((ITable b) => b.Id.ToString() == table_id) != null
+                                                     select a).Where((IOrder p) => p.Status == OrderStatus.NotConfirmed).OrderByDescending((IOrder r) => r.OpenTime).FirstOrDefault();
+                        PluginContext.Operations.AddMessageToLog(string.Format("yandex: найшли {0}", orderOfReservation?.Id));
+                        Guid? reservation_id = orderOfReservation?.Id;
                         // confirm_reservation is sent only when a matching order was found;
                         // otherwise the message ends after logging.
-                        bool flag10 = reservation_id != null;
-                        if (flag10)
+                        if (reservation_id != null)
                         {
                             PluginContext.Operations.AddMessageToLog("yandex: все ок, отправили");
-                            object sendObject4 = new
+                            SendToServer(new
                             {
                                 action = "confirm_reservation",
                                 reservation_id = reservation_id
-                            };
-                            SendToServer(sendObject4);
+                            });
                         }
                     }
                     else
@@ -211,8 +197,7 @@ namespace Resto.Front.Api.PelraBex
                         dynamic cart = data.order.cart;
                         // A repeated order id is only logged. The order still goes through the
                         // checks below and is appended to both lists again.
-                        bool flag11 = ListOrderProcess.FirstOrDefault((YandexEdaDishOrder i) => i.id == data.order.id) != null;
-                        if (flag11)
+                        if (ListOrderProcess.FirstOrDefault((YandexEdaDishOrder i) => i.id == data.order.id) != null)
                         {
                             PluginContext.Log.Info($"Заказ {data.order.id} уже обрабатывается");
                         }
@@ -221,8 +206,7 @@ namespace Resto.Front.Api.PelraBex
                         string table_number = data.order.source.name ?? "Доставка";
                         // Shop orders need a section named exactly "Доставка". Without it an error
                         // is raised and nothing is recorded.
-                        bool flag12 = source.type.ToString() == "shop" && PluginContext.Operations.GetRestaurantSections().FirstOrDefault((IRestaurantSection section) => section.Name == "Доставка") == null;
-                        if (flag12)
+                        if (source.type.ToString() == "shop" && PluginContext.Operations.GetRestaurantSections().FirstOrDefault((IRestaurantSection section) => section.Name == "Доставка") == null)
                         {
                             YandexSocket.CreateOrderError("Секция <b>Доставка</b> не найдена, <b>создайте секцию с таким названием</b>");
                         }
@@ -230,8 +214,7 @@ namespace Resto.Front.Api.PelraBex
                         {
                             // Other sources need a table whose number, as text, equals the source
                             // name. For example, name "12" matches table 12.
-                            bool flag13 = source.type.ToString() != "shop" && !PluginContext.Operations.GetRestaurantSections().SelectMany((IRestaurantSection r) => r.Tables).Any((ITable table) => table.Number.ToString() == table_number);
-                            if (flag13)
+                            if (source.type.ToString() != "shop" && !PluginContext.Operations.GetRestaurantSections().SelectMany((IRestaurantSection r) => r.Tables).Any((ITable table) => table.Number.ToString() == table_number))
                             {
                                 YandexSocket.CreateOrderError("Свободных столов в секции <b>Доставка</b> не найдено, <b>добавьте столы в секцию</b>");
                             }
@@ -247,8 +230,8 @@ namespace Resto.Front.Api.PelraBex
                                 // This value is used only for the log line. For pickup orders it
                                 // joins the place eta, picking decision and payment completion
                                 // times with "  /  ".
-                                string sosmsosmososmo = ((delivery.type.ToString() == "pickup") ? (data.order.place.eta + "  /  " + data.order.picking.decision_timestamp + "  /  " + data.order.payment.completed_at) : ((source.type.ToString() != "shop") ? ("" + delivery.scheduled_time) : (order.delivery.estimated_time + "\r\n" + order.decision_timestamp)));
-                                PluginContext.Log.Info("Yandex: " + sosmsosmososmo);
+                                string loggedTimes = ((delivery.type.ToString() == "pickup") ? (data.order.place.eta + "  /  " + data.order.picking.decision_timestamp + "  /  " + data.order.payment.completed_at) : ((source.type.ToString() != "shop") ? ("" + delivery.scheduled_time) : (order.delivery.estimated_time + "\r\n" + order.decision_timestamp)));
+                                PluginContext.Log.Info("Yandex: " + loggedTimes);
                                 ListOrderProcess.Add(new YandexEdaDishOrder
                                 {
                                     id = data.order.id,
@@ -313,8 +296,7 @@ namespace Resto.Front.Api.PelraBex
                                 // Only shop orders, or other orders already in status
                                 // "assembling", create an order in the POS here. The rest are only
                                 // recorded in the lists.
-                                bool flag14 = source.type.ToString() == "shop" || order.status.ToString() == "assembling";
-                                if (flag14)
+                                if (source.type.ToString() == "shop" || order.status.ToString() == "assembling")
                                 {
                                     OnCreateOrder(data);
                                 }
