@@ -44,7 +44,7 @@ namespace Resto.Front.Api.PelraBex
         /// reverse order of creation.
         /// </summary>
         private readonly Stack<IDisposable> subscriptions;
-        static YandexPaymentProcessor paymentSystem1;
+        static YandexPaymentProcessor paymentSystem;
         YandexSocket _socket;
         public static TimeSpan offset;
         public static FrontApi api = new FrontApi();
@@ -97,7 +97,7 @@ namespace Resto.Front.Api.PelraBex
 
                 // Adds a handler that accepts a server certificate only when there are no SSL
                 // policy errors; the handler is never removed.
-                ServicePointManager.ServerCertificateValidationCallback += (a, b, c, d) => d == SslPolicyErrors.None;
+                ServicePointManager.ServerCertificateValidationCallback += (sender, certificate, chain, errors) => errors == SslPolicyErrors.None;
 
                 subscriptions.Push(RegisterSettingsOperations());
 
@@ -121,10 +121,10 @@ namespace Resto.Front.Api.PelraBex
                 subscriptions.Push(PluginContext.Notifications.OrderSplittedByCashRegisters
                     .Subscribe(OnOrderSplitByCashRegisters));
 
-                paymentSystem1 = new YandexPaymentProcessor();
+                paymentSystem = new YandexPaymentProcessor();
 
                 subscriptions.Push(
-                    PluginContext.Operations.RegisterPaymentSystem(paymentSystem1)
+                    PluginContext.Operations.RegisterPaymentSystem(paymentSystem)
                 );
 
                 // A missing "YandexEda" payment type is treated as fatal: the throw lands in the
@@ -485,7 +485,7 @@ namespace Resto.Front.Api.PelraBex
             PluginContext.Log.Error(e.ExceptionObject.ToString());
         }
 
-        private void OnOrderSplitByCashRegisters((IOrder originalOrder, Guid[] ids, IUser viewManager) ctx)
+        private void OnOrderSplitByCashRegisters((IOrder originalOrder, Guid[] ids, IUser user) ctx)
         {
             PluginContext.Log.Info("OnOrderSplitByCashRegisters");
             PluginContext.Log.Info($"{ctx.originalOrder.Id} -> {JsonConvert.SerializeObject(ctx.ids)}");

@@ -8,7 +8,6 @@ namespace Resto.Front.Api.PelraBex
 {
     public enum ReservationType
     {
-        Normal = 0,
         Reserve = 0,
         Banquet = 1
     }

@@ -204,7 +204,7 @@ namespace Resto.Front.Api.PelraBex
                 discount_val = a.FullSum - a.ResultSum,
                 items = GetOrderItems(a.Items, pos),
                 waiter_id = (a.Waiter ?? a.Cashier)?.Id.ToString(),
-                waiter_name = (a.Waiter?.Name ?? a.Cashier?.Name)?.ToString(),
+                waiter_name = a.Waiter?.Name ?? a.Cashier?.Name,
                 pos_order_type = GetOrderType(a),
                 tips_link = a.Waiter?.CellPhone
             };
@@ -265,7 +265,7 @@ namespace Resto.Front.Api.PelraBex
                         inn = GetInn(product_item.Id) ?? GetInn(product_item.Id, pos?.Name)
                     });
 
-                    foreach (IOrderModifierItem modifier_item in (item as IOrderProductItem).AssignedModifiers)
+                    foreach (IOrderModifierItem modifier_item in product_item.AssignedModifiers)
                     {
                         goods_items.Add(new Item()
                         {
@@ -392,7 +392,7 @@ namespace Resto.Front.Api.PelraBex
                 {
                     // Items that are neither plain products nor compounds are not sent. They are
                     // only logged by id and type.
-                    PluginContext.Log.Info(item.Id.ToString() + " " + item.GetType().FullName.ToString());
+                    PluginContext.Log.Info(item.Id.ToString() + " " + item.GetType().FullName);
                 }
             }
             return goods_items;

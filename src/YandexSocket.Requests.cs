@@ -141,7 +141,7 @@ namespace Resto.Front.Api.PelraBex
                                                     // moved into the last part and is then deleted. The
                                                     // last part is the only order that survives. If the
                                                     // split returns a single order, nothing is moved.
-                                                    var second = res.LastOrDefault();
+                                                    var last = res.LastOrDefault();
                                                     foreach (var o in res.Take(res.Count - 1))
                                                     {
                                                         foreach (var item in o.Items)
@@ -149,7 +149,7 @@ namespace Resto.Front.Api.PelraBex
                                                             // Moved items are assigned to the first guest of the
                                                             // surviving order. Each call re-reads both orders by
                                                             // id because the previous move changes them.
-                                                            PluginContext.Operations.MoveOrderItemToAnotherOrder(item, PluginContext.Operations.GetOrderById(o.Id), second.Guests.FirstOrDefault(), PluginContext.Operations.GetOrderById(second.Id), GetCredentials());
+                                                            PluginContext.Operations.MoveOrderItemToAnotherOrder(item, PluginContext.Operations.GetOrderById(o.Id), last.Guests.FirstOrDefault(), PluginContext.Operations.GetOrderById(last.Id), GetCredentials());
                                                         }
                                                         PluginContext.Operations.DeleteOrder(PluginContext.Operations.GetOrderById(o.Id), GetCredentials());
                                                     }
@@ -158,9 +158,9 @@ namespace Resto.Front.Api.PelraBex
                                                     // surviving order. Dictionary.Add throws if the
                                                     // original id is already mapped, and that error ends
                                                     // in the generic 500 handler.
-                                                    order_id_mapping.Add(order.Id, second.Id);
-                                                    order_reverse_id_mapping.Add(second.Id, order.Id);
-                                                    yandex = ConvertToYandexOrder(PluginContext.Operations.GetOrderById(second.Id));
+                                                    order_id_mapping.Add(order.Id, last.Id);
+                                                    order_reverse_id_mapping.Add(last.Id, order.Id);
+                                                    yandex = ConvertToYandexOrder(PluginContext.Operations.GetOrderById(last.Id));
                                                 }
                                                 else
                                                 {
@@ -188,7 +188,7 @@ namespace Resto.Front.Api.PelraBex
                                                 // Only cooking items with no PrintTime are sent to
                                                 // print, so items that were already sent to the
                                                 // kitchen are not printed again before the bill.
-                                                var items = order.Items.Where(a => a is IOrderCookingItem).Select(a => a as IOrderCookingItem).Where(a => !a.PrintTime.HasValue).ToList();
+                                                var items = order.Items.OfType<IOrderCookingItem>().Where(a => !a.PrintTime.HasValue).ToList();
                                                 if (items.Count > 0)
                                                 {
 
@@ -276,8 +276,7 @@ namespace Resto.Front.Api.PelraBex
                                                 // NeedFiscalCheckBeforePayment flags are printed.
                                                 if (!o.IsFiscalizedBeforePayment)
                                                 {
-                                                    bool need = YandexSocket.NeedFiscalCheckBeforePayment(o);
-                                                    if (need)
+                                                    if (NeedFiscalCheckBeforePayment(o))
                                                     {
                                                         try
                                                         {
@@ -342,8 +341,7 @@ namespace Resto.Front.Api.PelraBex
                                         }
                                         if (!order.IsFiscalizedBeforePayment)
                                         {
-                                            bool need = YandexSocket.NeedFiscalCheckBeforePayment(order);
-                                            if (need)
+                                            if (NeedFiscalCheckBeforePayment(order))
                                             {
                                                 try
                                                 {
@@ -395,12 +393,12 @@ namespace Resto.Front.Api.PelraBex
                                         {
                                             throw new Exception("Не указан стол");
                                         }
-                                        var tables_numbers = PluginContext.Operations.GetRestaurantSections().SelectMany(a => a.Tables).Select(a => a.Id.ToString() ?? "").ToList();
+                                        var tables_ids = PluginContext.Operations.GetRestaurantSections().SelectMany(a => a.Tables).Select(a => a.Id.ToString() ?? "").ToList();
                                         if (String.IsNullOrEmpty(table_id))
                                         {
                                             throw new Exception("Не указан стол");
                                         }
-                                        if (!tables_numbers.Contains(table_id))
+                                        if (!tables_ids.Contains(table_id))
                                         {
                                             response.headers.code = 404;
                                             break;
@@ -421,7 +419,7 @@ namespace Resto.Front.Api.PelraBex
                                         var order = PluginContext.Operations.GetOrderById(Guid.Parse(order_uuid));
                                         if (order.Status != OrderStatus.Bill)
                                         {
-                                            var items = order.Items.Where(a => a is IOrderCookingItem).Select(a => a as IOrderCookingItem).Where(a => !a.PrintTime.HasValue).ToList();
+                                            var items = order.Items.OfType<IOrderCookingItem>().Where(a => !a.PrintTime.HasValue).ToList();
                                             if (items.Count > 0)
                                             {
 
@@ -457,8 +455,7 @@ namespace Resto.Front.Api.PelraBex
                                             }
                                             if (!order.IsFiscalizedBeforePayment)
                                             {
-                                                bool need = YandexSocket.NeedFiscalCheckBeforePayment(order);
-                                                if (need)
+                                                if (NeedFiscalCheckBeforePayment(order))
                                                 {
                                                     try
                                                     {
@@ -593,9 +590,9 @@ namespace Resto.Front.Api.PelraBex
                                             PluginContext.Log.Info("фильтр строкой: " + data);
                                             jData = JObject.Parse(data);
                                         }
-                                        var request1 = jData?.ToObject<Filter>() ?? new Filter();
-                                        PluginContext.Log.Info("фильтр:" + JsonConvert.SerializeObject(request1, new JsonSerializerSettings() { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
-                                        var (reserves, orders) = GetReserves(request1);
+                                        var filter = jData?.ToObject<Filter>() ?? new Filter();
+                                        PluginContext.Log.Info("фильтр:" + JsonConvert.SerializeObject(filter, new JsonSerializerSettings() { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
+                                        var (reserves, orders) = GetReserves(filter);
                                         
 
                                         // This produces one row per table for every reservation
@@ -622,7 +619,7 @@ namespace Resto.Front.Api.PelraBex
                                                     table_uuid = x.Table?.Id,
                                                     table_number = x.Table?.Number,
                                                     reserve_uuid = x.Reserve?.Id,
-                                                    reserve_type = x.Reserve != null ? (ReservationType)(x.Reserve.IsBanquet ? 1 : 0) : null as ReservationType?,
+                                                    reserve_type = x.Reserve != null ? (x.Reserve.IsBanquet ? ReservationType.Banquet : ReservationType.Reserve) : null as ReservationType?,
                                                     start_time = x.Reserve?.EstimatedStartTime.FormatIsoDateTimeWithOffset(PelraBex.offset),
                                                     start_date = x.Reserve?.EstimatedStartTime.ToString("yyyy-MM-dd"),
                                                     start_time_new = x.Reserve?.EstimatedStartTime.FormatIsoTimeWithOffset(PelraBex.offset),
@@ -675,18 +672,18 @@ namespace Resto.Front.Api.PelraBex
                                             PluginContext.Log.Info("data не найдено");
                                             break;
                                         }
-                                        Reservation request1 = JObject.Parse(data).ToObject<Reservation>();
+                                        Reservation reservation = JObject.Parse(data).ToObject<Reservation>();
                                         // A reservation request that carries orders is always
                                         // treated as a banquet, and its Type is overridden
                                         // regardless of what was sent.
-                                        if (request1.Orders.Any())
+                                        if (reservation.Orders.Any())
                                         {
-                                            request1.Type = ReservationType.Banquet;
-                                            response.body = CreateBanquet(request1);
+                                            reservation.Type = ReservationType.Banquet;
+                                            response.body = CreateBanquet(reservation);
                                         }
                                         else
                                         {
-                                            response.body = CreateReserve(request1);
+                                            response.body = CreateReserve(reservation);
                                         }
                                     }
                                     break;
@@ -698,13 +695,13 @@ namespace Resto.Front.Api.PelraBex
                                             PluginContext.Log.Info("data не найдено");
                                             break;
                                         }
-                                        EditReservation request1 = JObject.Parse(data).ToObject<EditReservation>();
+                                        EditReservation edit = JObject.Parse(data).ToObject<EditReservation>();
                                         // The reservation is read again after the update so the
                                         // reply shows the state that UpdateReservation left
                                         // behind.
-                                        var resv = PluginContext.Operations.GetReserveById(request1.Id);
-                                        UpdateReservation(resv, request1);
-                                        var reserve = PluginContext.Operations.GetReserveById(request1.Id);
+                                        var resv = PluginContext.Operations.GetReserveById(edit.Id);
+                                        UpdateReservation(resv, edit);
+                                        var reserve = PluginContext.Operations.GetReserveById(edit.Id);
                                         var status = GetReservationStatus(reserve);
                                         response.body = new
                                         {
@@ -715,7 +712,7 @@ namespace Resto.Front.Api.PelraBex
                                             {
                                                 reserve_uuid = reserve.Id,
                                                 daytime = new DateTimeOffset(reserve.EstimatedStartTime),
-                                                type = (ReservationType)(reserve.IsBanquet ? 1 : 0),
+                                                type = reserve.IsBanquet ? ReservationType.Banquet : ReservationType.Reserve,
                                                 table_uuids = reserve.Tables.Select(t => t.Id).ToArray(),
                                                 guests_count = reserve.GuestsCount,
                                                 duration = reserve.Duration.TotalMinutes,
@@ -762,21 +759,21 @@ namespace Resto.Front.Api.PelraBex
                                         {
                                             break;
                                         }
-                                        CancelReservationRequest request1 = JObject.Parse(data).ToObject<CancelReservationRequest>();
+                                        CancelReservationRequest cancel = JObject.Parse(data).ToObject<CancelReservationRequest>();
                                         // The id is tried first as the reservation's own id and
                                         // then as an external id.
-                                        IReserve reserve = PluginContext.Operations.GetReserves().FirstOrDefault(r => r.Id == request1.ReserveId) ?? PluginContext.Operations.TryGetReserveByExternalId(request1.ReserveId);
+                                        IReserve reserve = PluginContext.Operations.GetReserves().FirstOrDefault(r => r.Id == cancel.ReserveId) ?? PluginContext.Operations.TryGetReserveByExternalId(cancel.ReserveId);
                                         // These exceptions become 404 for a missing reservation
                                         // and 409 for a closed reservation or a banquet already
                                         // started, through the handlers below.
-                                        if (reserve == null) throw new EntityNotFoundException(request1.ReserveId, $"Не найдено бронирование");
+                                        if (reserve == null) throw new EntityNotFoundException(cancel.ReserveId, $"Не найдено бронирование");
                                         if (reserve.Status == ReserveStatus.Closed) throw new InvalidOperationException("Бронирование уже закрыто");
                                         if (reserve.IsBanquet && reserve.Status == ReserveStatus.Started) throw new InvalidOperationException("Банкет уже начался");
-                                        PluginContext.Operations.CancelReserve(reserve, request1.CancelReasonCode, GetCredentials());
+                                        PluginContext.Operations.CancelReserve(reserve, cancel.CancelReasonCode, GetCredentials());
                                         response.body = new
                                         {
-                                            reserve_uuid = request1.ReserveId,
-                                            reserve_cancel_reason_code = request1.CancelReasonCode,
+                                            reserve_uuid = cancel.ReserveId,
+                                            reserve_cancel_reason_code = cancel.CancelReasonCode,
                                             message = "Бронь успешно отменена"
                                         };
                                     }

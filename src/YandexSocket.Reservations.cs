@@ -203,11 +203,11 @@ namespace Resto.Front.Api.PelraBex
 			    
 			    // The second test adds nothing beyond the first: Any() and Count() != 0 give the
 			    // same result.
-			    var fsOrders = data.Orders.Any() || data.Orders.Count() != 0;
+			    var hasOrders = data.Orders.Any() || data.Orders.Count() != 0;
 
 			    // The request is checked against the tables and the time window before an edit
 			    // session is opened, so a rejected request leaves nothing to roll back.
-			    Validate(fsOrders, data.TablesIds, startTime, endTime);
+			    Validate(hasOrders, data.TablesIds, startTime, endTime);
 			    
                 //Открываем сессию
                 var session = PluginContext.Operations.CreateEditSession();

@@ -41,7 +41,7 @@ namespace Resto.Front.Api.PelraBex
                                                     table_id = x.Table?.Id,
                                                     shortName = x.Table?.Number,
                                                     reserve_id = x.Reserve?.Id,
-                                                    reserve_type = x.Reserve != null || x.Order?.ReserveId != null ? (ReservationType?)((x.Reserve?.IsBanquet ?? x.Order.IsBanquetOrder) ? ReservationType.Banquet : ReservationType.Normal) : null,
+                                                    reserve_type = x.Reserve != null || x.Order?.ReserveId != null ? (ReservationType?)((x.Reserve?.IsBanquet ?? x.Order.IsBanquetOrder) ? ReservationType.Banquet : ReservationType.Reserve) : null,
                                                     datetime_from = x.Reserve?.EstimatedStartTime.FormatIsoDateTimeWithOffset(PelraBex.offset),
                                                     date = x.Reserve?.EstimatedStartTime.ToString("yyyy-MM-dd"),
                                                     time_from = x.Reserve?.EstimatedStartTime.FormatIsoTimeWithOffset(PelraBex.offset),
@@ -219,8 +219,7 @@ namespace Resto.Front.Api.PelraBex
             // amount gets a different key.
             o.ProductsListPrinted = order.Items
                 .Select(item => item.ProductItem)
-                .Where(item => item is IOrderCookingItem)
-                .Select(item => item as IOrderCookingItem)
+                .OfType<IOrderCookingItem>()
                 .Where(item => item.PrintTime != null)
                 .Select(item => new ProductListPrinted
                 {
@@ -230,8 +229,7 @@ namespace Resto.Front.Api.PelraBex
                 }).ToArray();
             o.ProductsListNotPrinted = order.Items
                 .Select(item => item.ProductItem)
-                .Where(item => item is IOrderCookingItem)
-                .Select(item => item as IOrderCookingItem)
+                .OfType<IOrderCookingItem>()
                 .Where(item => item.PrintTime == null)
                 .Select(item => new ProductListNotPrinted
                 {
@@ -297,8 +295,7 @@ namespace Resto.Front.Api.PelraBex
 
             o.UniqueId = order.UniqueOrderId;
             o.cookingStatus = order.Items
-                .Where(item => item is IOrderCookingItem)
-                .Select(item => item as IOrderCookingItem)
+                .OfType<IOrderCookingItem>()
                 .Select(item => new OrderCookingItemStatus
                 {
                     Id = item.Id,
@@ -312,8 +309,7 @@ namespace Resto.Front.Api.PelraBex
                 // Beyond; this flag later decides whether addition statuses are sent per item. On
                 // failure it keeps its default.
                 o.hasExtendedComboModifier = order.Items
-                    .Where(item => item is IOrderCookingItem)
-                    .Select(item => item as IOrderCookingItem)
+                    .OfType<IOrderCookingItem>()
                     .Any(a => {
                         var parentModifiers = a.Parent.AssignedModifiers
                             .Where(m => m.Modifier.Additions != null && m.Modifier.Additions.Any(ad => ad.Position == AdditionPosition.Beyond))
@@ -385,12 +381,12 @@ namespace Resto.Front.Api.PelraBex
                         {
                             // Product tag groups are walked in SortIndex order so the tags are
                             // sent in the order set on the product.
-                            var modProd = product.TagGroups.OrderBy(x => x.SortIndex)
+                            var tagGroups = product.TagGroups.OrderBy(x => x.SortIndex)
                                 .Where(x => groups.Any(y => y.Id == x.Id && y.Deleted == null)).ToArray();
 
                             var productTags = new List<TagsEntity>();
 
-                            foreach (var tagGroup in modProd)
+                            foreach (var tagGroup in tagGroups)
                             {
                                 var modifiedGroup = groups.FirstOrDefault(x => x.Id == tagGroup.Id && x.Deleted == null);
                                 if (modifiedGroup != null)
@@ -432,8 +428,7 @@ namespace Resto.Front.Api.PelraBex
                     {
                         return ItemId != null ? item.Id == ItemId : true;
                     })
-                    .Select(root => root is IOrderCookingItem cookingItem ? cookingItem : null)
-                    .Where(cookingItem => cookingItem != null)
+                    .OfType<IOrderCookingItem>()
                 .Select(cookingItem => new OrdersList
                 {
                     hasGuest = cookingItem.Person != null,

@@ -858,8 +858,8 @@ namespace Resto.Front.Api.PelraBex
             }
 
             var time = reserve.EstimatedStartTime;
-            var st = false;
-            var ed = false;
+            var startChanged = false;
+            var durationChanged = false;
             var dur = reserve.Duration;
             // Example: a 90-minute reserve starting 18:00 with data.Time 19:00 and no Duration
             // ends at 20:30.
@@ -871,19 +871,19 @@ namespace Resto.Front.Api.PelraBex
                 time = d.Add(t);
                 // Only a real change of start or duration triggers validation and the time
                 // updates, so unchanged times are never revalidated.
-                st = reserve.EstimatedStartTime != time;
+                startChanged = reserve.EstimatedStartTime != time;
             }
             if (data.Duration != null)
             {
                 dur = TimeSpan.FromMinutes(data.Duration.Value);
-                ed = durInMinuts != data.Duration.Value;
+                durationChanged = durInMinuts != data.Duration.Value;
                 // durInMinuts is compared with the old value before being overwritten; the order
-                // matters for ed.
+                // matters for durationChanged.
                 durInMinuts = (int)dur.TotalMinutes;
             }
             var endTime = time.AddMinutes(durInMinuts);
 
-            if (st || ed)
+            if (startChanged || durationChanged)
             {
                 // Validation uses the requested table ids, which may be empty when tables are not
                 // being changed.

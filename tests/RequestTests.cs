@@ -239,7 +239,7 @@ namespace PelraBex.Tests
             Assert.Equal(2, Rows(new { reserve = false }));
             Assert.Equal(4, Rows(new { status_code = new[] { "Late", "Canceled" } }));
             var anna = link.Ask("2.0", "get_tables_status", filters: new { table_id_list = new[] { table1.Id } })["body"]["body"][0]["tables"].Single(t => (string)t["guest_name"] == "Анна");
-            Assert.Equal((int)ReservationType.Normal, (int?)anna["reserve_type"]);
+            Assert.Equal((int)ReservationType.Reserve, (int?)anna["reserve_type"]);
         }
 
         object Reservation(ITable table, DateTime start, object orders = null, int duration = 120) => new

@@ -45,7 +45,7 @@ namespace PelraBex.Tests
             var hall = Sent("guests.get.reservations.request")["reservations"].Single();
             Assert.Equal("Зал", (string)hall["section_name"]);
             Assert.Equal(new[] { "Анна" }, hall["tables"].Where(t => t["reserve_id"].Type != JTokenType.Null).Select(t => (string)t["guests"][0]["client_name"]));
-            Assert.Equal((int)ReservationType.Normal, (int?)hall["tables"].Single(t => t["reserve_id"].Type != JTokenType.Null)["reserve_type"]);
+            Assert.Equal((int)ReservationType.Reserve, (int?)hall["tables"].Single(t => t["reserve_id"].Type != JTokenType.Null)["reserve_type"]);
             Assert.Equal(order.Id, (Guid)hall["tables"].Single(t => t["hasorder"].Type != JTokenType.Null)["hasorder"]);
         }
 
