@@ -264,31 +264,27 @@ namespace Resto.Front.Api.PelraBex
                                         table_number = table_number,
                                         date_close = orderTime.AddMinutes(2.0),
                                         date_close2 = ((data.order.status.ToString() != "confirmed") ? orderTime : arrivalTime),
-                                        items = ((Func<YandexEdaDishOrderItem[]>)delegate
-                                        {
-                                            string pos = "";
-                                            // Each cart line becomes one item. Discount is per
-                                            // unit: cost minus total_cost divided by quantity. For
-                                            // example, cost 300, total_cost 500 and quantity 2
-                                            // give 300 - 250 = 50. The one-argument inn lookup is
-                                            // tried first; the two-argument lookup is used only
-                                            // when it returns null.
-                                            return (from item in (IEnumerable<dynamic>)cart.items
-                                                    select new YandexEdaDishOrderItem
-                                                    {
-                                                        id = item.id,
-                                                        Code = item.vendor_code,
-                                                        Name = item.name,
-                                                        Sum = item.total_cost,
-                                                        Comment = item.options_fulfilment.quick_comment,
-                                                        Amount = item.quantity,
-                                                        ResultSum = item.total_cost,
-                                                        Price = item.cost,
-                                                        Discount = ((double)item.cost - (double)item.total_cost / (double)item.quantity),
-                                                        guest = item.nomenclature_measure_unit,
-                                                        inn = (YandexSocket.GetInn((Guid)item.id) ?? YandexSocket.GetInn((Guid)item.id, pos))
-                                                    }).ToArray();
-                                        }).Invoke(),
+                                        // Each cart line becomes one item. Discount is per
+                                        // unit: cost minus total_cost divided by quantity. For
+                                        // example, cost 300, total_cost 500 and quantity 2
+                                        // give 300 - 250 = 50. The one-argument inn lookup is
+                                        // tried first; the two-argument lookup is used only
+                                        // when it returns null.
+                                        items = (from item in (IEnumerable<dynamic>)cart.items
+                                                 select new YandexEdaDishOrderItem
+                                                 {
+                                                     id = item.id,
+                                                     Code = item.vendor_code,
+                                                     Name = item.name,
+                                                     Sum = item.total_cost,
+                                                     Comment = item.options_fulfilment.quick_comment,
+                                                     Amount = item.quantity,
+                                                     ResultSum = item.total_cost,
+                                                     Price = item.cost,
+                                                     Discount = ((double)item.cost - (double)item.total_cost / (double)item.quantity),
+                                                     guest = item.nomenclature_measure_unit,
+                                                     inn = (YandexSocket.GetInn((Guid)item.id) ?? YandexSocket.GetInn((Guid)item.id, ""))
+                                                 }).ToArray(),
                                         status = data.order.status.ToString(),
                                         payTime = data.order.payment.completed_at?.ToString()
                                     }
