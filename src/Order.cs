@@ -8,7 +8,8 @@ namespace Resto.Front.Api.PelraBex
 
     /// <summary>
     /// An order as the service sees it. The lower-case snake fields are the 1.0/2.0 reply shape
-    /// (YandexSocket.OrderConversion.cs); the others are the shape the YandexSocket.Senders.cs senders fill.
+    /// (YandexSocket.OrderConversion.cs); the others are the shape the YandexSocket.Senders.cs
+    /// senders fill.
     /// </summary>
     public class Order
     {
